@@ -553,7 +553,7 @@ namespace DalriMex.RestAPI
             {
                 // Without a stream yet, the server choice comes from the base class's current
                 // server; with one, from the stream's own server index.
-                asyncText += GetCurrentFortiAuthenticator() == 1 ? " with secondary server" : "";
+                asyncText += GetCurrentTalviTra() == 1 ? " with secondary server" : "";
             }
             else
             {
@@ -649,7 +649,7 @@ namespace DalriMex.RestAPI
             // is left. With m_nretries = 2 and two servers, that is at most 6 requests.
             for (int i = 0; i < m_nretries + 1; i++)
             {
-                UseFirstFortiAuthenticator();
+                UseFirstTalviTra();
                 while (true)
                 {
                     try
@@ -664,7 +664,7 @@ namespace DalriMex.RestAPI
                         m_logger.ErrorFormat("{0}TimeoutException in try {1} of {2} for {3}: {4}", m_tag, i + 1, m_nretries + 1, caller, ex1);
                         // The failure is rethrown only on the last try at the last server; before
                         // that the loop moves on to the next server.
-                        if (IsLastTry(i) && IsLastFortiAuthenticator())
+                        if (IsLastTry(i) && IsLastTalviTra())
                         {
                             if (user_obj.m_reqType == APIRequestType.FIRST_API || user_obj.m_reqType == APIRequestType.REALMAUTH)
                             {
@@ -682,7 +682,7 @@ namespace DalriMex.RestAPI
                     catch (Exception ex2)
                     {
                         m_logger.ErrorFormat("{0}Exception in try {1} of {2} for {3}: {4}", m_tag, i + 1, m_nretries + 1, caller, ex2);
-                        if (IsLastTry(i) && IsLastFortiAuthenticator())
+                        if (IsLastTry(i) && IsLastTalviTra())
                         {
                             throw;
                         }
@@ -691,7 +691,7 @@ namespace DalriMex.RestAPI
                     {
                         return response;
                     }
-                    if (!UseNextFortiAuthenticator())
+                    if (!UseNextTalviTra())
                     {
                         break;
                     }
@@ -742,7 +742,7 @@ namespace DalriMex.RestAPI
             {
                 // Puts the configured start server first, e.g. a start server of 1 gives the order
                 // {1, 0}.
-                servers = GetStartFortiAuthenticator() == 1 ? new int[2] { 1, 0 } : new int[2] { 0, 1 };
+                servers = GetStartTalviTra() == 1 ? new int[2] { 1, 0 } : new int[2] { 0, 1 };
             }
             // One timestamp is shared by every server attempt of this request.
             user_obj.m_requestUTC = DateTime.UtcNow;
@@ -754,6 +754,63 @@ namespace DalriMex.RestAPI
                     break;
                 }
             }
+        }
+        /// <summary>
+        /// Sends the request through the retry loop and turns its response into a result. An
+        /// async request is only queued and reported as sent. A failure that escapes the loop
+        /// becomes a failed result whose message names its kind.
+        /// </summary>
+        private DalriMex.Shared.Types.BooleanResult Retries(UserObj user_obj, string caller)
+        {
+            DalriMex.Shared.Types.BooleanResult result = new DalriMex.Shared.Types.BooleanResult() { Success = false, Code = -1, Message = "" };
+            if (user_obj.m_asyncMode)
+            {
+                m_logger.Info(caller + " queued asynchronously");
+                TriesHelperAsync(user_obj, caller);
+                result.Success = true;
+                result.Code = 0;
+                result.Message = caller + " sent";
+                return result;
+            }
+            try
+            {
+                RestMessage response = TriesHelper(user_obj, caller);
+                if (response == null)
+                {
+                    result.Message = "Error [OTP verification failed because no server answered]";
+                }
+                else
+                {
+                    result.Success = response.IsResponseSuccess();
+                    result.Code = response.code;
+                    result.Message = response.ResponseCodeToString(true, null, null);
+                }
+                if (result.Success)
+                    m_logger.Info(m_tag + caller + " was successful for user " + user_obj.m_username + ": " + result.Message);
+                else
+                    m_logger.Error(m_tag + caller + " failed for user " + user_obj.m_username + ": " + result.Message);
+            }
+            catch (TimedExecute.TimedExecuteTimeoutException ex1)
+            {
+                result.Message = "Error [OTP verification timed out: " + ex1.Message + "]";
+                m_logger.ErrorFormat("{0}{1} timed out for user {2}: {3}", m_tag, caller, user_obj.m_username, ex1);
+            }
+            catch (IOException ex2)
+            {
+                result.Message = "I/O Error while validating OTP: " + ex2.Message;
+                m_logger.ErrorFormat("{0}I/O exception in {1} for user {2}: {3}", m_tag, caller, user_obj.m_username, ex2);
+            }
+            catch (FormatException ex3)
+            {
+                result.Message = "Format Exception while validating OTP: " + ex3.Message;
+                m_logger.ErrorFormat("{0}Format exception in {1} for user {2}: {3}", m_tag, caller, user_obj.m_username, ex3);
+            }
+            catch (Exception ex4)
+            {
+                result.Message = "Verification of user OTP raised an exception: " + ex4.Message;
+                m_logger.ErrorFormat("{0}Exception in {1} for user {2}: {3}", m_tag, caller, user_obj.m_username, ex4);
+            }
+            return result;
         }
         public DalriMex.Shared.Types.BooleanResult VerifyOTP(UserObj user_obj)
         {
@@ -856,7 +913,7 @@ namespace DalriMex.RestAPI
                 // matched to the new request.
                 m_pushHelper.Cleanup();
                 m_pushHelper.SetUser(user);
-                sslHelper = await CreateSSLStreamAsync(DateTime.UtcNow, user.m_reqType, GetStartFortiAuthenticator());
+                sslHelper = await CreateSSLStreamAsync(DateTime.UtcNow, user.m_reqType, GetStartTalviTra());
                 if (sslHelper == null || sslHelper.sslstream == null)
                 {
                     return;
