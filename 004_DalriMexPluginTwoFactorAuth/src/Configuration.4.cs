@@ -51,11 +51,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 // The cache period is only written when failures are allowed; with deny, the
                 // previously stored period is left unchanged.
                 Settings.Store.Auth_CacheCredPeriod = Convert.ToInt32(CacheCredPeriodTB.Text.Trim());
-                Settings.Store.Auth_FailAction = (int)Settings.AuthFailAction.AUTHFAIL_ALLOW;
+                Settings.Store.Auth_FailAction = (int)Settings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW;
             }
             else
             {
-                Settings.Store.Auth_FailAction = (int)Settings.AuthFailAction.AUTHFAIL_DENY;
+                Settings.Store.Auth_FailAction = (int)Settings.AuthFailActions.AUTH_FAIL_ACTION_BLOCK;
             }
             Settings.Store.Auth_OfflineEnabled = EnableOfflineCB.CheckState == CheckState.Checked;
             Settings.Store.SetEncryptedSetting("Auth_OfflineSharedSecret", SharedSecretTextBox.Text.Trim());

@@ -1,6 +1,7 @@
 namespace DalriMex.Plugin.TwoFactorAuth
 {
 	using System.Windows.Forms;
+	using DalriMex.Shared.Configuration;
 	using System.Drawing;
 
     public partial class Configuration

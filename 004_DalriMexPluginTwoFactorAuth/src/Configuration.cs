@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using log4net;
-using DalriMex.Shared.Mvp;
 using DalriMex.Shared.Configuration;
 
 namespace DalriMex.Plugin.TwoFactorAuth

@@ -111,7 +111,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
         {
             // The null-conditional call makes Set do nothing if m_settings is null; after the
             // static constructor has run it is always assigned.
-            m_settings?.SetSettings(name, value);
+            m_settings?.SetSetting(name, value);
         }
     }
 }

@@ -59,7 +59,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             m_DomainsR = new Dictionary<string, string>();
             // Each entry must be "netbios:dns". An entry without a colon, or a repeated name,
             // throws here and prevents construction.
-            foreach (string d in Settings.Get.AvailableDomains)
+            foreach (string d in DalriMex.Core.Settings.Get.AvailableDomains)
             {
                 string[] s = d.Split(':');
                 m_logger.DebugFormat("Loading available domain {0} : {1} from registry", s[0], s[1]);
@@ -1214,7 +1214,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 }
                 if (putToCache)
                 {
-                    user.ConditionalCachePut(CACHE_KIND.GROUP, totalGroups);
+                    user.ConditionalCachePut(CACHE_KIND.GROUPS, totalGroups);
                 }
             }
             catch (Exception ex)
@@ -1489,7 +1489,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                     {
                         m_logger.Info("Using cached values for user groups");
                     }
-                    HashSet<string> groups = (HashSet<string>)user.ConditionalCacheGet(CACHE_KIND.GROUP);
+                    HashSet<string> groups = (HashSet<string>)user.ConditionalCacheGet(CACHE_KIND.GROUPS);
                     br = CheckGroupsAndContainers(groups, exemptGroups, dn, user, bAllowLogging ? m_logger : null);
                     if (br.Success)
                     {

@@ -562,7 +562,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
         /// </summary>
         private bool WriteEmergencyTokenCallback(RestMessage response, RestAPIAuth.UserObj user, int server)
         {
-            if (user == null || user.m_reqType != APIRequestType.EmerToken || user.m_callbackObject == null)
+            if (user == null || user.m_reqType != APIRequestType.EMERGENCY_TOKEN || user.m_callbackObject == null)
             {
                 return false;
             }
@@ -775,7 +775,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
         /// </summary>
         private bool WriteOfflineTokensCallback(RestMessage response, RestAPIAuth.UserObj user, int server)
         {
-            if (user == null || user.m_reqType != APIRequestType.OfflineTokens ||
+            if (user == null || user.m_reqType != APIRequestType.GET_OFFLINE_TOKENS ||
                 user.m_callbackObject == null)
             {
                 return false;
@@ -977,7 +977,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
         /// </summary>
         private bool WriteTokenInfo(RestMessage response, RestAPIAuth.UserObj user, int nServer)
         {
-            if (user == null || user.m_reqType != APIRequestType.TokenInfo || response?.code != 200)
+            if (user == null || user.m_reqType != APIRequestType.TOKEN_INFO || response?.code != 200)
             {
                 return false;
             }
