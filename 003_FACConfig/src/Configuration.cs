@@ -9,7 +9,6 @@ using System.DirectoryServices;
 using FAC_Config.TwoFactorAuth;
 using DalriMex.Core;
 using DalriMex.Shared.Interfaces;
-using Abstractions.Interfaces;
 using Abstractions.Windows;
 
 

@@ -528,7 +528,7 @@ namespace DalriMex.InstallUtil
                 if (mode < 0 || mode > 2)
                 {
                     m_logger.ErrorFormat("Invalid value for default domain mode, deleting!");
-                    tfa_settings.DeleteSetting("Dom_DefaultDomainMode");
+                    tfa_settings.DeleteSubSetting("Dom_DefaultDomainMode");
                 }
             }
             catch (KeyNotFoundException)

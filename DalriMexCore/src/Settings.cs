@@ -14,6 +14,7 @@ namespace DalriMex.Core
         {
             // The install folder: the folder this library was loaded from.
             s_settings.SetDefault("PluginDirectories", new string[] { Path.GetDirectoryName(typeof(Settings).Assembly.Location) });
+            s_settings.SetDefault("DisableMSPasswordProvider", false);
         }
 
         public static dynamic Get => s_settings;

@@ -10,6 +10,7 @@ namespace DalriMex.Tests
 {
     public class SettingsStoreTests : IDisposable
     {
+        private readonly RegistrySnapshot m_registry = new RegistrySnapshot();
         private readonly Guid m_uuid = Guid.NewGuid();
         private readonly dynamic m_store;
 
@@ -18,10 +19,7 @@ namespace DalriMex.Tests
             m_store = new DalriMexDynamicSettings(m_uuid);
         }
 
-        public void Dispose()
-        {
-            Registry.LocalMachine.DeleteSubKeyTree(DalriMexDynamicSettings.ROOT_KEY + "\\Plugins\\" + m_uuid, false);
-        }
+        public void Dispose() => m_registry.Dispose();
 
         [Fact]
         public void MissingMemberWithoutDefaultThrowsAndDefaultIsReturnedUntilStored()

@@ -77,7 +77,7 @@ namespace FAC_Config.TwoFactorAuth
 
     }
 
-    public static object Store { get { return m_settings; } }
+    public static dynamic Store { get { return m_settings; } }
     public enum AuthFailActions
     {
       AUTH_FAIL_ACTION_BLOCK = 0,
@@ -126,6 +126,7 @@ namespace FAC_Config.TwoFactorAuth
       settingsObject.SetDefault("Auth_FailAction", 0);
       settingsObject.SetDefault("Auth_NoUserTokenAction", 0);
       settingsObject.SetDefault("Auth_CacheCredPeriod", 30);
+      settingsObject.SetDefault("Auth_TestIP", "");
       settingsObject.SetDefault("Auth_RealmBased", false);
       settingsObject.SetDefault("Auth_AllowAdminOTP", false);
       settingsObject.SetDefault("Auth_AdminOverrideNames", new string[] {});

@@ -13,7 +13,9 @@ namespace Abstractions.Windows
         public static Dictionary<string, string> getDomainNames()
         {
             Dictionary<string, string> names = new Dictionary<string, string>();
-            if (string.IsNullOrEmpty(IPGlobalProperties.GetIPGlobalProperties().DomainName))
+            // Linux reports "(none)" where Windows reports no domain.
+            string domain = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+            if (string.IsNullOrEmpty(domain) || domain == "(none)")
                 return names;
 
             using (DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE"))

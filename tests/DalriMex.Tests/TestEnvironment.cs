@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using DalriMex.Shared.Settings;
+using Microsoft.Win32;
+using Xunit;
+
+// The tests share the registry, the plugin's static state and the stand-in servers: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DalriMex.Tests
+{
+    /// <summary>Saves the agent's whole registry tree and puts it back as it was.</summary>
+    public sealed class RegistrySnapshot : IDisposable
+    {
+        private sealed class Node
+        {
+            public readonly List<(string, object, RegistryValueKind)> Values = new List<(string, object, RegistryValueKind)>();
+            public readonly Dictionary<string, Node> Keys = new Dictionary<string, Node>();
+        }
+
+        private readonly Node m_saved;
+
+        public RegistrySnapshot()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(DalriMexDynamicSettings.ROOT_KEY))
+                m_saved = key == null ? null : Save(key);
+        }
+
+        private static Node Save(RegistryKey key)
+        {
+            Node node = new Node();
+            foreach (string name in key.GetValueNames())
+                node.Values.Add((name, key.GetValue(name), key.GetValueKind(name)));
+            foreach (string name in key.GetSubKeyNames())
+                using (RegistryKey sub = key.OpenSubKey(name))
+                    node.Keys[name] = Save(sub);
+            return node;
+        }
+
+        private static void Restore(RegistryKey key, Node node)
+        {
+            foreach (var (name, value, kind) in node.Values)
+                key.SetValue(name, value, kind);
+            foreach (var sub in node.Keys)
+                using (RegistryKey child = key.CreateSubKey(sub.Key))
+                    Restore(child, sub.Value);
+        }
+
+        public void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(DalriMexDynamicSettings.ROOT_KEY, false);
+            if (m_saved != null)
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DalriMexDynamicSettings.ROOT_KEY))
+                    Restore(key, m_saved);
+        }
+    }
+
+    /// <summary>The authentication-server stand-in, started on a loopback address for the tests.</summary>
+    public sealed class AuthServerProcess : IDisposable
+    {
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
+        private readonly Process m_process;
+
+        public AuthServerProcess(string address)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", $"\"{Root}/bin/AuthServer/AuthServer.dll\" {address} \"{Root}/stubs/AuthServer/users.json\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            m_process = Process.Start(start);
+            string line;
+            while ((line = m_process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening"))
+            {
+            }
+            if (line == null)
+                throw new InvalidOperationException("The authentication-server stand-in did not start on " + address);
+            new System.Threading.Thread(() => m_process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            new System.Threading.Thread(() => m_process.StandardError.ReadToEnd()) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            if (!m_process.HasExited)
+                m_process.Kill();
+            m_process.WaitForExit();
+        }
+    }
+
+    /// <summary>One-time codes as the stand-in's data file defines them for its users.</summary>
+    public static class Codes
+    {
+        public const string AliceSecret = "3132333435363738393031323334353637383930";
+        public const string BobSecret = "00112233445566778899aabbccddeeff00112233";
+        public const string CarolSecret = "a1b2c3d4e5f60718293a4b5c6d7e8f9001122334";
+
+        private static byte[] Hex(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
+
+        public static string Hotp(string secretHex, long counter)
+        {
+            byte[] message = BitConverter.GetBytes(counter);
+            if (BitConverter.IsLittleEndian)
+                Array.Reverse(message);
+            byte[] h = new HMACSHA1(Hex(secretHex)).ComputeHash(message);
+            int offset = h[19] & 0xf;
+            int value = ((h[offset] & 0x7f) << 24) | (h[offset + 1] << 16) | (h[offset + 2] << 8) | h[offset + 3];
+            return (value % 1000000).ToString("D6");
+        }
+
+        public static string Totp(string secretHex) => Hotp(secretHex, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+
+        public static string Emergency(string secretHex, DateTime day, int index)
+        {
+            byte[] h = new HMACSHA256(Hex(secretHex)).ComputeHash(Encoding.ASCII.GetBytes("emergency:" + day.ToString("yyMMdd") + ":" + index));
+            int value = ((h[0] << 24) | (h[1] << 16) | (h[2] << 8) | h[3]) & 0x7fffffff;
+            return (value % 100000000).ToString("D8");
+        }
+    }
+}
