@@ -1,24 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using DalriMex.Plugin.TwoFactorAuth;
 using Microsoft.Win32;
 using Xunit;
 
 namespace DalriMex.Tests
 {
-    /// <summary>
-    /// The plugin's settings dialog, driven on an STA thread of its own. The test project has no
-    /// System.Windows.Forms reference, so the form and its controls are reached through dynamic.
-    /// </summary>
+    /// <summary>The plugin's settings dialog, driven through FormRunner.</summary>
     public class PluginDialogTests : IDisposable
     {
         private const string CoreKey = @"SOFTWARE\Garleto\DalriMex_v1.0";
         private const string PluginKey = CoreKey + @"\Plugins\27c65014-b660-4141-b9c4-9d35cfe99ae5";
         private const string StateValue = "27C65014-B660-4141-B9C4-9D35CFE99AE5";
-        private static readonly Assembly Forms = Assembly.Load("System.Windows.Forms, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
         private readonly RegistrySnapshot m_registry = new RegistrySnapshot();
 
         public PluginDialogTests()
@@ -34,48 +28,9 @@ namespace DalriMex.Tests
 
         public void Dispose() => m_registry.Dispose();
 
-        /// <summary>
-        /// Opens the dialog on a new STA thread and runs the body there. A timer closes every
-        /// message box the body raises; their texts are returned.
-        /// </summary>
-        private static List<string> OnForm(Action<dynamic> body)
-        {
-            List<string> boxes = new List<string>();
-            Exception error = null;
-            Thread thread = new Thread(() =>
-            {
-                try
-                {
-                    dynamic form = Activator.CreateInstance(Type.GetType("DalriMex.Plugin.TwoFactorAuth.Configuration, DalriMex.Plugin.TwoFactorAuth", true));
-                    dynamic timer = Activator.CreateInstance(Forms.GetType("System.Windows.Forms.Timer"));
-                    timer.Interval = 100;
-                    timer.Tick += new EventHandler((s, e) =>
-                    {
-                        foreach (dynamic open in ((System.Collections.IEnumerable)Forms.GetType("System.Windows.Forms.Application").GetProperty("OpenForms").GetValue(null)).Cast<object>().ToList())
-                            if (!ReferenceEquals(open, form))
-                            {
-                                boxes.Add((string)open.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(open));
-                                open.Close();
-                            }
-                    });
-                    timer.Start();
-                    form.Show();
-                    Forms.GetType("System.Windows.Forms.Application").GetMethod("DoEvents").Invoke(null, null);
-                    body(form);
-                    timer.Stop();
-                    form.Dispose();
-                }
-                catch (Exception e) { error = e; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (error != null)
-                throw new Exception("on the form's thread", error);
-            return boxes;
-        }
+        private static List<string> OnForm(Action<dynamic> body) => FormRunner.OnForm("DalriMex.Plugin.TwoFactorAuth.Configuration, DalriMex.Plugin.TwoFactorAuth", body);
 
-        private static dynamic Control(object form, string name) => form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        private static dynamic Control(object form, string name) => FormRunner.Control(form, name);
 
         private static object Value(string key, string name)
         {

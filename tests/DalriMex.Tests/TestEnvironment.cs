@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using DalriMex.Shared.Settings;
 using Microsoft.Win32;
 using Xunit;
@@ -121,5 +123,58 @@ namespace DalriMex.Tests
             int value = ((h[0] << 24) | (h[1] << 16) | (h[2] << 8) | h[3]) & 0x7fffffff;
             return (value % 100000000).ToString("D8");
         }
+    }
+
+    /// <summary>
+    /// Runs a settings window on an STA thread of its own. The test project has no
+    /// System.Windows.Forms reference, so the form and its controls are reached through dynamic.
+    /// </summary>
+    public static class FormRunner
+    {
+        private static readonly Assembly Forms = Assembly.Load("System.Windows.Forms, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
+
+        /// <summary>
+        /// Creates and shows the form, then runs the body there. A timer closes every message box
+        /// the body raises; their texts are returned.
+        /// </summary>
+        public static List<string> OnForm(string formType, Action<dynamic> body)
+        {
+            List<string> boxes = new List<string>();
+            Exception error = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    dynamic form = Activator.CreateInstance(Type.GetType(formType, true));
+                    dynamic timer = Activator.CreateInstance(Forms.GetType("System.Windows.Forms.Timer"));
+                    timer.Interval = 100;
+                    timer.Tick += new EventHandler((s, e) =>
+                    {
+                        foreach (dynamic open in ((System.Collections.IEnumerable)Forms.GetType("System.Windows.Forms.Application").GetProperty("OpenForms").GetValue(null)).Cast<object>().ToList())
+                            if (!ReferenceEquals(open, form))
+                            {
+                                boxes.Add((string)open.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(open));
+                                open.Close();
+                            }
+                    });
+                    timer.Start();
+                    form.Show();
+                    Forms.GetType("System.Windows.Forms.Application").GetMethod("DoEvents").Invoke(null, null);
+                    Assert.True((bool)form.Visible);
+                    body(form);
+                    timer.Stop();
+                    form.Dispose();
+                }
+                catch (Exception e) { error = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw new Exception("on the form's thread", error);
+            return boxes;
+        }
+
+        public static dynamic Control(object form, string name) => form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
     }
 }
