@@ -25,10 +25,14 @@ namespace DalriMex.Tests
             public readonly Dictionary<string, Node> Keys = new Dictionary<string, Node>();
         }
 
+        private const string Parent = @"SOFTWARE\Garleto";
         private readonly Node m_saved;
+        private readonly bool m_parentExisted;
 
         public RegistrySnapshot()
         {
+            using (RegistryKey parent = Registry.LocalMachine.OpenSubKey(Parent))
+                m_parentExisted = parent != null;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(DalriMexDynamicSettings.ROOT_KEY))
                 m_saved = key == null ? null : Save(key);
         }
@@ -55,7 +59,7 @@ namespace DalriMex.Tests
 
         public void Dispose()
         {
-            Registry.LocalMachine.DeleteSubKeyTree(DalriMexDynamicSettings.ROOT_KEY, false);
+            Registry.LocalMachine.DeleteSubKeyTree(m_parentExisted ? DalriMexDynamicSettings.ROOT_KEY : Parent, false);
             if (m_saved != null)
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DalriMexDynamicSettings.ROOT_KEY))
                     Restore(key, m_saved);
