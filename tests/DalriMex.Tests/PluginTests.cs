@@ -224,6 +224,12 @@ namespace DalriMex.Tests
             Settings.Store.Gen_FacHost = DownHost;
             Assert.True(Logon("alice", code).Success);
             Assert.False(Logon("alice", "e-00000000").Success);
+
+            // The next successful online logon marks the used code; it is refused from then on.
+            Settings.Store.Gen_FacHost = "127.0.0.1";
+            Assert.True(Logon("alice", Codes.Totp(Codes.AliceSecret)).Success);
+            Settings.Store.Gen_FacHost = DownHost;
+            Assert.False(Logon("alice", code).Success);
         }
 
         [Fact]
