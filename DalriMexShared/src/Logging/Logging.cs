@@ -21,7 +21,9 @@ namespace DalriMex.Shared.Logging
                     return;
                 s_initialized = true;
 
-                string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
+                // The install folder, where this library sits; a host such as mono-service may
+                // give the process another base directory.
+                string folder = Path.Combine(Path.GetDirectoryName(typeof(Logging).Assembly.Location), "log");
                 string program = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
                 PatternLayout layout = new PatternLayout("%date [%thread] %-5level %logger - %message%newline");
                 layout.ActivateOptions();
