@@ -12,11 +12,6 @@ using Xunit;
 
 namespace DalriMex.Tests
 {
-    /// <summary>The InstallUtil tests read and write fixed machine keys, so they run alone.</summary>
-    [CollectionDefinition("InstallUtil registry", DisableParallelization = true)]
-    public class InstallUtilRegistryCollection { }
-
-    [Collection("InstallUtil registry")]
     public class InstallUtilTests : IDisposable
     {
         private const string ClsidKey = @"SOFTWARE\Classes\CLSID\{C6A36495-B638-449A-861A-7A3972E5191E}";
