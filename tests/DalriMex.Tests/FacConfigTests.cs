@@ -25,11 +25,7 @@ namespace DalriMex.Tests
 
         private static dynamic Control(object form, string name) => FormRunner.Control(form, name);
 
-        private static object Value(string name)
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PluginKey))
-                return key?.GetValue(name);
-        }
+        private static object Value(string name) => RegistrySnapshot.Value(PluginKey, name);
 
         [Fact]
         public void OpensWithoutAvailableDomainsAndStoresTheList()

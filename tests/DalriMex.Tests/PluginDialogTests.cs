@@ -32,11 +32,7 @@ namespace DalriMex.Tests
 
         private static dynamic Control(object form, string name) => FormRunner.Control(form, name);
 
-        private static object Value(string key, string name)
-        {
-            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
-                return k?.GetValue(name);
-        }
+        private static object Value(string key, string name) => RegistrySnapshot.Value(key, name);
 
         private static void SetState(int bits)
         {

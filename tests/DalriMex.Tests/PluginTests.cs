@@ -79,11 +79,7 @@ namespace DalriMex.Tests
             return ((IPluginAuthentication)m_plugin).AuthenticateUser(session);
         }
 
-        private static object Value(string key, string name)
-        {
-            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
-                return k?.GetValue(name);
-        }
+        private static object Value(string key, string name) => RegistrySnapshot.Value(key, name);
 
         [Fact]
         public void OnlineCodeIsAcceptedAndWrongCodeRefused()

@@ -232,8 +232,8 @@ namespace DalriMex.Tests
             PluginTests.WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.otp").Length == 1, "the offline code file");
 
             Assert.Equal((byte)MessageType.EmergencyTokenResponse, (byte)Ask(new EmergencyTokenRequestMessage { Username = "bob", Domain = "DOM", Password = "pw" }, MessageType.EmergencyTokenRequest).MessageType);
-            string key = @"HKEY_LOCAL_MACHINE\" + PluginTests.PluginKey + @"\Emergency_Token\DOM\BOB";
-            PluginTests.WaitFor(() => Registry.GetValue(key, DateTime.UtcNow.ToString("yyMMdd"), null) != null, "the emergency codes");
+            string key = PluginTests.PluginKey + @"\Emergency_Token\DOM\BOB";
+            PluginTests.WaitFor(() => RegistrySnapshot.Value(key, DateTime.UtcNow.ToString("yyMMdd")) != null, "the emergency codes");
         }
 
         [Fact]

@@ -57,6 +57,9 @@ namespace DalriMex.Tests
                     Restore(child, sub.Value);
         }
 
+        /// <summary>A value under HKLM, null when it or its key is absent.</summary>
+        public static object Value(string key, string name) => Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + key, name, null);
+
         public void Dispose()
         {
             Registry.LocalMachine.DeleteSubKeyTree(m_parentExisted ? DalriMexDynamicSettings.ROOT_KEY : Parent, false);
