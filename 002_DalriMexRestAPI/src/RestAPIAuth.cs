@@ -725,7 +725,16 @@ namespace DalriMex.RestAPI
                 m_logger.Error(m_tag + "Cannot create SSL stream" + (nServer == 1 ? " for secondary server" : ""));
                 return;
             }
-            HelperAPIRequest((user_obj, sslHelper));
+            try
+            {
+                HelperAPIRequest((user_obj, sslHelper));
+            }
+            catch (Exception ex3)
+            {
+                // Sending failed before the stream was handed on, so it is closed here.
+                m_logger.Error(m_tag + "An exception occurred while sending the request" + (nServer == 1 ? " to secondary server" : "") + ": " + ex3.Message);
+                sslHelper.Dispose();
+            }
         }
 
         private void TriesHelperAsync(UserObj user_obj, string caller)
@@ -1076,9 +1085,9 @@ namespace DalriMex.RestAPI
                 macRegex = "\\%r";
                 if (Regex.IsMatch(ua_value, macRegex))
                 {
-                    // Regex.Replace treats $ in the realm as a substitution marker, and a null
-                    // realm here throws.
-                    ua_value = Regex.Replace(ua_value, macRegex, realm);
+                    // Regex.Replace treats $ in the realm as a substitution marker, so it is
+                    // doubled; a user without realm gives an empty text.
+                    ua_value = Regex.Replace(ua_value, macRegex, (realm ?? "").Replace("$", "$$"));
                 }
                 macRegex = "\\%i";
                 if (Regex.IsMatch(ua_value, macRegex))

@@ -234,7 +234,9 @@ namespace DalriMex.RestAPI
             StringBuilder messageData = new StringBuilder(1024);
             String data_s = String.Empty;
 
-            Decoder decoder = Encoding.ASCII.GetDecoder();
+            // Latin-1 turns each byte into one char, so lengths count bytes as Content-Length and
+            // chunk sizes do; the body is decoded with its charset once it is complete.
+            Decoder decoder = Encoding.GetEncoding(28591).GetDecoder();
 
             RestMessage response = new RestMessage();
             bool header_received = false;
@@ -280,8 +282,6 @@ namespace DalriMex.RestAPI
                         messageData.Clear();
                         messageData.Append(data_s);
 
-                        decoder = Encoding.GetEncoding(response.charset).GetDecoder();
-
                     }//if(index!=-1)
                 }//if(!header_received)
 
@@ -317,6 +317,7 @@ namespace DalriMex.RestAPI
             {
                 response.content = data_s;
             }
+            response.content = Encoding.GetEncoding(response.charset).GetString(Encoding.GetEncoding(28591).GetBytes(response.content));
             response.content_length = response.content.Length;
 
             if (!header_received) throw new Exception("Invalid HTTP Header recieved");
@@ -333,7 +334,7 @@ namespace DalriMex.RestAPI
             do
             {
                 int line_end = data_s.IndexOf("\r\n", offset);
-                if (line_end > data_s.Length)
+                if (line_end < 0)
                 {
                     chunk_size = 0;
                     break;
@@ -416,7 +417,7 @@ namespace DalriMex.RestAPI
                         }
                     }
                 }
-                else if (line.StartsWith("Date:"))
+                else if (line.StartsWith("Date:", StringComparison.OrdinalIgnoreCase))
                 {
                     //Format: <dayNameString>, DD MonthName YYYY HH:mm:ss GMT
                     response.sDateTime = line.Substring(5);
@@ -426,23 +427,23 @@ namespace DalriMex.RestAPI
                     if(this.m_bLogTimeDrift)
                         LogTimeDrift(response.sDateTime, sentUTC, user);
                 }
-                else if (line.StartsWith("Fac-Api-Version:"))
+                else if (line.StartsWith("Fac-Api-Version:", StringComparison.OrdinalIgnoreCase))
                 {
                     response.version = line.Substring(16);
                     while (!string.IsNullOrEmpty(response.version) && Char.IsWhiteSpace(response.version[0]))
                         response.version = response.version.Substring(1);
                 }
-                else if (line.StartsWith("Content-Type:"))
+                else if (line.StartsWith("Content-Type:", StringComparison.OrdinalIgnoreCase))
                 {
                     int ind = line.IndexOf("charset=");
                     if (ind != -1) response.charset = line.Substring(ind + 8);
                 }
-                else if (line.StartsWith("Content-Length:"))
+                else if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                 {
                     String[] sa = line.Split(new string[] { " " }, System.StringSplitOptions.RemoveEmptyEntries);
                     response.content_length = System.Convert.ToInt32(sa[1]);
                 }
-                else if (line.StartsWith("Transfer-Encoding:"))
+                else if (line.StartsWith("Transfer-Encoding:", StringComparison.OrdinalIgnoreCase))
                 {
                     String[] sa = line.Split(new string[] { " " }, System.StringSplitOptions.RemoveEmptyEntries);
                     if (sa[1] == "chunked") response.chunked = true;

@@ -65,6 +65,7 @@ namespace DalriMex.RestAPI
         public object Execute(object parameters)
         {
             this.m_success = false;
+            this.m_exception = null;
             Thread newThread = new Thread(new ParameterizedThreadStart(TimedExecutionThread));
             
             newThread.IsBackground = true;

@@ -28,6 +28,8 @@ namespace FAC_Config
 
         // state
         private bool m_dirty = true;
+        // set when LoadSettings corrects a stored value, which then still needs saving
+        private bool m_corrected = false;
         public bool Dirty
         {
             get { return m_dirty; }
@@ -58,8 +60,8 @@ namespace FAC_Config
             // Only enable apply button if settings are changed
             ActiveControl = FACNameIPTextBox; // to avoid gray out OK button by default
             // Loading the controls fires their change handlers and sets Dirty, so it is reset
-            // here, after LoadSettings, to leave only later user edits counted.
-            Dirty = false;
+            // here, after LoadSettings, to leave only later user edits and corrected values counted.
+            Dirty = m_corrected;
         }
 
         // body of constructor code moved to this method
@@ -81,8 +83,8 @@ namespace FAC_Config
             catch (Exception) { pushTimeout = 0; } // ignore, use default
             // A stored push timeout outside 0..1800 is clamped and marked dirty, so Apply stays
             // enabled and saving writes the corrected value back.
-            if (pushTimeout < 0) { pushTimeout = 0; Dirty = true; }
-            if (pushTimeout > 1800) { pushTimeout = 1800; Dirty = true; }
+            if (pushTimeout < 0) { pushTimeout = 0; Dirty = m_corrected = true; }
+            if (pushTimeout > 1800) { pushTimeout = 1800; Dirty = m_corrected = true; }
             PushTimeoutTextBox.Text = Convert.ToString(pushTimeout);
 
             int hideOtp = 0;
@@ -190,7 +192,7 @@ namespace FAC_Config
 
                     // not required in initial setup since registry isn't present at all! the c writes an empty string []
                     if (domains.Length == 0 || (domains.Length != 0 && domainsToStore.Count != 0))
-                        ((dynamic)Settings.Get).AvailableDomains = domainsToStore.ToArray();
+                        ((dynamic)Settings.Get).AvailableDomains = domains = domainsToStore.ToArray();
                 }
 
                 m_Domains = new Dictionary<string, string>();

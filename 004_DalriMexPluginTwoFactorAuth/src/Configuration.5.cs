@@ -263,6 +263,10 @@ namespace DalriMex.Plugin.TwoFactorAuth
                             childEntries.Add(entry);
                             this.m_logger.DebugFormat("Child node: {0}", entry.Name);
                         }
+                        else
+                        {
+                            entry.Dispose();
+                        }
                     }
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
@@ -291,6 +295,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
             var childNames = args[1] as List<string>;
             var childEntries = args[2] as List<DirectoryEntry>;
 
+            // A node removed from the tree meanwhile (another domain was chosen) is not filled.
+            if (parentNode.TreeView == null)
+            {
+                return;
+            }
             parentNode.TreeView.BeginUpdate();
             parentNode.Nodes.Clear();
             for (int i = 0; i < childNames.Count; i++)

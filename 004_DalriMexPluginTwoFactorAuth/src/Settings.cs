@@ -46,7 +46,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             // SetDefault keys and must keep that call when their default changes.
             m_settings.SetDefaultEncryptedSetting("Gen_RestAPIKey", "<rest-api-key>");
 
-            m_settings.SetDefault("Gen_VerifyServerCert", false);
+            m_settings.SetDefault("Gen_VerifyServerCert", true);
             m_settings.SetDefault("Gen_ServerSubjName", "FAC-VM0A12001111");
             m_settings.SetDefault("Gen_CACertificateFile", parentPath + @"\fortinet_ca.crt");
 
@@ -55,7 +55,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             m_settings.SetDefault("Gen_AltAdminName", "");
             m_settings.SetDefaultEncryptedSetting("Gen_AltRestAPIKey", "");
 
-            m_settings.SetDefault("Gen_AltVerifyServerCert", false);
+            m_settings.SetDefault("Gen_AltVerifyServerCert", true);
             m_settings.SetDefault("Gen_AltServerSubjName", "");
             m_settings.SetDefault("Gen_AltCACertificateFile", "");
 

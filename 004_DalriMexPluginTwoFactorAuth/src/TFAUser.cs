@@ -564,17 +564,14 @@ namespace DalriMex.Plugin.TwoFactorAuth
             // Get the salt
             var userSalt = Convert.FromBase64String(UserSaltB64);
 
-            // Get the password
-            var pw = Encoding.ASCII.GetBytes(Password);
+            // Get the password (UTF-8, so every character counts)
+            var pw = Encoding.UTF8.GetBytes(Password);
 
-            // Setup our SHA256 service
-            var sha256 = new SHA256Managed();
-
-            // Combine user salt and password
-            userSalt = userSalt.Concat(pw).ToArray();
-
-            // SHA256 hash the salted password
-            return sha256.ComputeHash(userSalt);
+            // Derive the 256-bit key from the salted password with PBKDF2 (HMAC-SHA256)
+            using (var pbkdf2 = new Rfc2898DeriveBytes(pw, userSalt, 100000, HashAlgorithmName.SHA256))
+            {
+                return pbkdf2.GetBytes(32);
+            }
         }
 
         public DateTime GetLastLogin()

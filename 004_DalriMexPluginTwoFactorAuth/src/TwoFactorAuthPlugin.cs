@@ -201,10 +201,10 @@ namespace DalriMex.Plugin.TwoFactorAuth
         private string GetNetbiosDomainName(string dnsDomainName)
         {
             string result = string.Empty;
-            DirectoryEntry root = new DirectoryEntry(string.Format("LDAP://{0}/RootDSE", dnsDomainName));
+            using DirectoryEntry root = new DirectoryEntry(string.Format("LDAP://{0}/RootDSE", dnsDomainName));
             string schemaNC = root.Properties["configurationNamingContext"][0].ToString();
-            DirectoryEntry partitions = new DirectoryEntry("LDAP://cn=Partitions," + schemaNC);
-            DirectorySearcher searcher = new DirectorySearcher(partitions)
+            using DirectoryEntry partitions = new DirectoryEntry("LDAP://cn=Partitions," + schemaNC);
+            using DirectorySearcher searcher = new DirectorySearcher(partitions)
             {
                 SearchScope = SearchScope.OneLevel,
                 PropertiesToLoad = { "netbiosname" },
@@ -216,6 +216,15 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 result = srchres.Properties["netbiosname"][0].ToString();
             }
             return result;
+        }
+
+        /// <summary>
+        /// Escapes a value for an LDAP search filter (RFC 4515): \ * ( ) and NUL become \5c \2a \28 \29 \00,
+        /// so a DN such as "CN=Last\, First (IT),..." stays one assertion value.
+        /// </summary>
+        private static string EscapeLdapFilterValue(string value)
+        {
+            return string.Concat(value.Select(c => c == '\\' || c == '*' || c == '(' || c == ')' || c == '\0' ? "\\" + ((int)c).ToString("x2") : c.ToString()));
         }
 
         private bool EnhancedTranslate(byte[] objectSid, HashSet<string> groups, string dnsDomain, ILog logger = null)
@@ -335,11 +344,12 @@ namespace DalriMex.Plugin.TwoFactorAuth
                         {
                             try
                             {
-                                searcher.Filter = string.Format("(&(objectCategory=group)(member:1.2.840.113556.1.4.1941:={0}))", p.DistinguishedName);
+                                searcher.Filter = string.Format("(&(objectCategory=group)(member:1.2.840.113556.1.4.1941:={0}))", EscapeLdapFilterValue(p.DistinguishedName));
                                 searcher.SearchScope = SearchScope.Subtree;
                                 searcher.PropertiesToLoad.Add("cn");
                                 searcher.PropertiesToLoad.Add("objectsid");
-                                foreach (SearchResult f in searcher.FindAll())
+                                using (SearchResultCollection found = searcher.FindAll())
+                                foreach (SearchResult f in found)
                                 {
                                     if (f.Properties.Contains("objectsid"))
                                     {
@@ -653,7 +663,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 }
                 else
                 {
-                    searcher.Filter = filter + p.DistinguishedName + "))";
+                    searcher.Filter = filter + EscapeLdapFilterValue(p.DistinguishedName) + "))";
                 }
                 if (showTimes && logger != null)
                 {
@@ -1202,7 +1212,10 @@ namespace DalriMex.Plugin.TwoFactorAuth
                         logger.Info("General timeout or all methods failed");
                     }
                     // This returns without clearing lockTaken, so the cleanup below is skipped.
-                    // The lock has already been exited here.
+                    // The lock has already been exited here; the principal and its context are
+                    // released here instead.
+                    userPrincipal?.Dispose();
+                    pc?.Dispose();
                     return;
                 }
                 // Groups are cached only if a domain-wide method ran. A primary-group-only result
@@ -1438,6 +1451,8 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 // A null principal means lookup failed or timed out, and cached groups are used
                 // instead.
                 bool useCache = p == null;
+                // Only the DN was needed from the principal.
+                p?.Dispose();
 
                 if (!useCache)
                 {

@@ -1435,11 +1435,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                                             var oldCounter = counter;
 
                                                             // The TOTP counter becomes the time of the matched
-                                                            // slot. If it equals the previous counter, the same
-                                                            // time slot was already accepted, and the match is
-                                                            // rejected as a replay.
+                                                            // slot. If it is not after the previous counter, that
+                                                            // time slot or a later one was already accepted, and the
+                                                            // match is rejected as a replay.
                                                             counter = filewnd + window * (ulong)Math.Max(0, (long)n - (long)drift);
-                                                            if (counter == oldCounter)
+                                                            if (counter <= oldCounter)
                                                             {
                                                                 m_logger.Error("Token matched, however authentication is not permitted as replay was detected.");
                                                                 match_found = false;

@@ -783,12 +783,12 @@ namespace DalriMex.InstallUtil
                     m_logger.Error("Empty TileImage set, deleting");
                     Core.Settings.Get.TileImage = "";
                 }
-                else if (!File.Exists(tilepath))
+                else if (!File.Exists(tilepath.Trim()))
                 {
-                    m_logger.Error("TileImage Path ({0}) does not exist, deleting");
+                    m_logger.ErrorFormat("TileImage Path ({0}) does not exist, deleting", tilepath);
                     Core.Settings.Get.TileImage = "";
                 }
-                if (!tilepath.Equals(tilepath.Trim()))
+                else if (!tilepath.Equals(tilepath.Trim()))
                 {
                     Core.Settings.Get.TileImage = tilepath.Trim();
                 }
@@ -803,7 +803,7 @@ namespace DalriMex.InstallUtil
                     m_logger.Error("Empty Motd set, deleting");
                     Core.Settings.s_settings.DeleteSubSetting("Motd");
                 }
-                if (!motd.Equals(motd.Trim()))
+                else if (!motd.Equals(motd.Trim()))
                 {
                     Core.Settings.Get.Motd = motd.Trim();
                 }
@@ -1104,7 +1104,7 @@ namespace DalriMex.InstallUtil
         private static void InstallAndStartService()
         {
             // Check for service executable
-            if (!File.Exists(DALRIMEX_SERVICE_EXE))
+            if (!File.Exists(DALRIMEX_SERVICE_FULL_PATH))
             {
                 throw new Exception("The service executable was not found.");
             }
@@ -1253,7 +1253,7 @@ namespace DalriMex.InstallUtil
         /// </summary>
         private static void CallInstallUtil(string[] args)
         {
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.FileName = INSTALL_UTIL_PATH;
             process.StartInfo.Arguments = string.Join(" ", args);
             process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;

@@ -106,6 +106,32 @@ namespace DalriMex.Tests
         }
 
         [Fact]
+        public void ServiceExecutableIsLookedForBesideTheHelperNotInTheWorkingFolder()
+        {
+            string folder = Path.GetDirectoryName(typeof(CredProviderManager).Assembly.Location);
+            string exe = Path.Combine(folder, "DalriMex.Service.ServiceHost.exe");
+            bool placed = !File.Exists(exe);
+            if (placed)
+                File.WriteAllBytes(exe, new byte[0]);
+            string workingFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            try
+            {
+                MethodInfo install = typeof(CredProviderManager).Assembly.GetType("DalriMex.InstallUtil.Program", true)
+                    .GetMethod("InstallAndStartService", BindingFlags.NonPublic | BindingFlags.Static);
+                // The executable is found; the step then stops at the service lookup, which Mono lacks.
+                TargetInvocationException e = Assert.Throws<TargetInvocationException>(() => install.Invoke(null, null));
+                Assert.IsType<NotImplementedException>(e.InnerException);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingFolder;
+                if (placed)
+                    File.Delete(exe);
+            }
+        }
+
+        [Fact]
         public void RegisterEnableThenUnregisterWritesThenRemovesTheProviderKeys()
         {
             string dll = Path.Combine(Path.GetDirectoryName(typeof(CredProviderManager).Assembly.Location), "DalriMexCredentialProvider.dll");

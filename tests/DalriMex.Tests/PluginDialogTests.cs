@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.DirectoryServices;
 using System.Linq;
+using System.Reflection;
 using DalriMex.Plugin.TwoFactorAuth;
 using Microsoft.Win32;
 using Xunit;
@@ -31,6 +34,13 @@ namespace DalriMex.Tests
         private static List<string> OnForm(Action<dynamic> body) => FormRunner.OnForm("DalriMex.Plugin.TwoFactorAuth.Configuration, DalriMex.Plugin.TwoFactorAuth", body);
 
         private static dynamic Control(object form, string name) => FormRunner.Control(form, name);
+
+        /// <summary>The server certificates are checked by default, against a CA file this machine lacks: the user unticks it.</summary>
+        private static void NoCertificateCheck(object form)
+        {
+            Control(form, "VerifyCACertCheckBox").Checked = false;
+            Control(form, "VerifyCACertCheckBox2").Checked = false;
+        }
 
         private static object Value(string key, string name) => RegistrySnapshot.Value(key, name);
 
@@ -70,6 +80,7 @@ namespace DalriMex.Tests
                 Control(form, "EnableOfflineCB").Checked = true;
                 Control(form, "SharedSecretTextBox").Text = "secret";
                 Control(form, "checkPush").Checked = true;
+                NoCertificateCheck(form);
                 Control(form, "saveButton").PerformClick();
                 Assert.Equal("OK", form.DialogResult.ToString());
             });
@@ -88,6 +99,7 @@ namespace DalriMex.Tests
             OnForm(form =>
             {
                 Control(form, "checkPush").Checked = false;
+                NoCertificateCheck(form);
                 Control(form, "applyButton").PerformClick();
                 Assert.False((bool)Control(form, "applyButton").Enabled);
                 Assert.True((bool)form.Visible);
@@ -105,6 +117,7 @@ namespace DalriMex.Tests
                 Control(form, "FACNameIPTextBox2").Text = "127.0.0.2";
                 Control(form, "FACAdminTB2").Text = "admin2";
                 Control(form, "RestAPIKeyTextBox2").Text = "key2";
+                NoCertificateCheck(form);
                 Control(form, "saveButton").PerformClick();
             });
             Assert.Equal(1, Value(PluginKey, "Gen_AltFacEnabled"));
@@ -123,9 +136,25 @@ namespace DalriMex.Tests
                 Control(form, "tbLocalUser").Text = "alice";
                 Control(form, "AddExUserBtn").PerformClick();
                 Assert.Equal(@".\alice", (string)Control(form, "ExUserDG").Rows[0].Cells[0].Value);
+                NoCertificateCheck(form);
                 Control(form, "saveButton").PerformClick();
             });
             Assert.Equal(new[] { @".\alice" }, Value(PluginKey, "EU_UserList"));
+        }
+
+        [Fact]
+        public void ChildrenLoadedForANodeTheTreeNoLongerHoldsAreDropped()
+        {
+            OnForm(form =>
+            {
+                // Another domain was chosen while the old root's children were loading: the tree was cleared.
+                dynamic oldRoot = Control(form, "ExUserDomBrowser").Nodes.Add("old root");
+                Control(form, "ExUserDomBrowser").Nodes.Clear();
+                object[] loaded = { oldRoot, new List<string> { "No children" }, new List<DirectoryEntry> { null } };
+                form.GetType().GetMethod("load_child_worker_done", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(form, new object[] { null, new RunWorkerCompletedEventArgs(loaded, null, false) });
+                Assert.Equal(0, (int)oldRoot.Nodes.Count);
+            });
         }
 
         [Fact]
@@ -148,6 +177,7 @@ namespace DalriMex.Tests
                 if (tick != null)
                     Control(form, tick).Checked = true;
                 Control(form, field).Text = text;
+                NoCertificateCheck(form);
                 Control(form, "saveButton").PerformClick();
                 Assert.True((bool)form.Visible);
             });

@@ -54,6 +54,7 @@ namespace DalriMex.Tests
             dynamic store = Settings.Store;
             store.Gen_FacHost = "127.0.0.1";
             store.Gen_ServerSubjName = "127.0.0.1";
+            store.Gen_CACertificateFile = AuthServerProcess.CertificateFile("127.0.0.1");
             store.Gen_AdminName = "admin";
             store.SetEncryptedSetting("Gen_RestAPIKey", "c3RhbmQtaW4tYXBpLWtleQ");
             store.SetEncryptedSetting("Auth_OfflineSharedSecret", "offline-shared-secret");
@@ -72,10 +73,10 @@ namespace DalriMex.Tests
             Assert.True(ok, "Timed out waiting for " + what);
         }
 
-        private BooleanResult Logon(string user, string otp, string domain = "DOM", string adminOverride = null)
+        private BooleanResult Logon(string user, string otp, string domain = "DOM", string adminOverride = null, string password = "pw")
         {
             SessionProperties session = new SessionProperties();
-            session.AddTrackedSingle(new UserInformation { Username = user, Domain = domain, Password = "pw", FortiTokenOTP = otp, AdminORName = adminOverride });
+            session.AddTrackedSingle(new UserInformation { Username = user, Domain = domain, Password = password, FortiTokenOTP = otp, AdminORName = adminOverride });
             return ((IPluginAuthentication)m_plugin).AuthenticateUser(session);
         }
 
@@ -88,6 +89,16 @@ namespace DalriMex.Tests
             BooleanResult refused = Logon("alice", "000000" == Codes.Totp(Codes.AliceSecret) ? "111111" : "000000");
             Assert.False(refused.Success);
             Assert.Contains("401", refused.Message);
+        }
+
+        [Fact]
+        public void ServerCertificateIsCheckedByDefault()
+        {
+            Settings.Store.Gen_CACertificateFile = AuthServerProcess.CertificateFile("127.0.0.2");
+            Assert.False(Logon("alice", Codes.Totp(Codes.AliceSecret)).Success);
+            // A fresh installation verifies too, against the default CA file, absent here: the logon fails as the plugin throws.
+            Settings.Store.DeleteSettings(new[] { "Gen_VerifyServerCert", "Gen_CACertificateFile" });
+            Assert.Throws<TypeInitializationException>(() => Logon("alice", Codes.Totp(Codes.AliceSecret)));
         }
 
         [Fact]
@@ -167,6 +178,8 @@ namespace DalriMex.Tests
             Settings.Store.Gen_AltFacEnabled = true;
             Settings.Store.Gen_AltFacHost = "127.0.0.2";
             Settings.Store.Gen_AltAdminName = "admin";
+            Settings.Store.Gen_AltServerSubjName = "127.0.0.2";
+            Settings.Store.Gen_AltCACertificateFile = AuthServerProcess.CertificateFile("127.0.0.2");
             Settings.Store.SetEncryptedSetting("Gen_AltRestAPIKey", "c3RhbmQtaW4tYXBpLWtleQ");
             Assert.True(Logon("alice", Codes.Totp(Codes.AliceSecret)).Success);
         }
@@ -175,14 +188,20 @@ namespace DalriMex.Tests
         public void OfflineCodesAreFetchedThenCheckedWhileTheServerIsDown()
         {
             Settings.Store.Auth_OfflineEnabled = true;
-            FetchTokensInfo alice = new FetchTokensInfo { Username = "alice", Domain = "DOM", Password = "pw" };
+            FetchTokensInfo alice = new FetchTokensInfo { Username = "alice", Domain = "DOM", Password = "pässwort" };
             ((IPluginFetchTokens)m_plugin).FetchTokens(alice, null);
             string folder = Path.Combine(OfflineRoot, "DOM", "alice");
             WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder, "*.otp").Length == 1, "the offline code file");
 
             Settings.Store.Gen_FacHost = DownHost;
-            Assert.True(Logon("alice", Codes.Totp(Codes.AliceSecret)).Success);
-            Assert.False(Logon("alice", "000000" == Codes.Totp(Codes.AliceSecret) ? "111111" : "000000").Success);
+            long slot = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+            // The file opens only with the password it was fetched with, to the last letter.
+            Assert.False(Logon("alice", Codes.Hotp(Codes.AliceSecret, slot), password: "pösswort").Success);
+            Assert.True(Logon("alice", Codes.Hotp(Codes.AliceSecret, slot), password: "pässwort").Success);
+            Assert.False(Logon("alice", "000000" == Codes.Hotp(Codes.AliceSecret, slot + 1) ? "111111" : "000000", password: "pässwort").Success);
+            // Once a later code was used, an earlier one is a replay, even within the tolerance.
+            Assert.True(Logon("alice", Codes.Hotp(Codes.AliceSecret, slot + 1), password: "pässwort").Success);
+            Assert.False(Logon("alice", Codes.Hotp(Codes.AliceSecret, slot), password: "pässwort").Success);
         }
 
         [Fact]
@@ -248,6 +267,13 @@ namespace DalriMex.Tests
             Assert.True(Step("alice", 1).Success);
             Assert.True(Step("alice", 0).Success);
             Assert.False(Step("alice", 2).Success);
+
+            // DOMAIN\name with no domain goes to the server without realm: %r in the user agent is then empty.
+            Settings.Store.Gen_PushUserAgent = "agent %r";
+            PushNotificationInfo noRealm = new PushNotificationInfo { Username = @"DOM\alice", Password = "pw", AdminORName = "", Operation = 1 };
+            Assert.True(push.HandlePushNotification(noRealm, null).Success);
+            noRealm.Operation = 2;
+            WaitFor(() => push.HandlePushNotification(noRealm, null).Code != -1, "the server's answer");
         }
 
         [Fact]

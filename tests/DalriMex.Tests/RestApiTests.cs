@@ -10,7 +10,7 @@ namespace DalriMex.Tests
         private static RestMessage Parse(string raw)
         {
             RestAPIBase api = new RestAPIBase("", "host", "host", "admin", "key", false, null, false, false);
-            byte[] bytes = Encoding.ASCII.GetBytes(raw);
+            byte[] bytes = Encoding.UTF8.GetBytes(raw);
             return api.ReadHTTPResponse(null, DateTime.UtcNow, null, bytes.Length, bytes);
         }
 
@@ -34,6 +34,16 @@ namespace DalriMex.Tests
             Assert.True(m.chunked);
             Assert.Equal("hello world", m.content);
             Assert.True(m.IsResponse2xx());
+        }
+
+        [Fact]
+        public void MultiByteBodyIsCountedInBytesAndDecodedWithItsCharset()
+        {
+            // "Grüße" is 7 bytes in UTF-8: Content-Length and chunk sizes count those.
+            RestMessage plain = Parse("HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: 21\r\n\r\n{\"message\":\"Grüße\"}");
+            Assert.Equal("{\"message\":\"Grüße\"}", plain.content);
+            RestMessage chunked = Parse("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n7\r\nGrüße\r\n0\r\n\r\n");
+            Assert.Equal("Grüße", chunked.content);
         }
 
         [Fact]

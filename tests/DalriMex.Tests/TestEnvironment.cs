@@ -74,10 +74,15 @@ namespace DalriMex.Tests
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         private readonly Process m_process;
+        private readonly string m_certificate;
+
+        /// <summary>Where the stand-in on this address writes its certificate: the CA file the plugin checks it with.</summary>
+        public static string CertificateFile(string address) => Path.Combine(Path.GetTempPath(), "authserver-" + address + ".cer");
 
         public AuthServerProcess(string address)
         {
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", $"\"{Root}/bin/AuthServer/AuthServer.dll\" {address} \"{Root}/stubs/AuthServer/users.json\"")
+            m_certificate = CertificateFile(address);
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", $"\"{Root}/bin/AuthServer/AuthServer.dll\" {address} \"{Root}/stubs/AuthServer/users.json\" \"{m_certificate}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -99,6 +104,7 @@ namespace DalriMex.Tests
             if (!m_process.HasExited)
                 m_process.Kill();
             m_process.WaitForExit();
+            File.Delete(m_certificate);
         }
     }
 

@@ -133,6 +133,8 @@ namespace FAC_Config.TwoFactorAuth
       settingsObject.SetDefault("Dom_IncludedInTFA", new string[] {});
       settingsObject.SetDefault("EU_UserList", new string[] {});
     }
+    // Held for the life of the program, so the collector cannot finalize and release a mutex.
+    private static readonly System.Collections.Generic.List<Mutex> s_appMutexes = new System.Collections.Generic.List<Mutex>();
     private static void CreateSingleMutex(string mutexName, MutexSecurity securitySettings)
     {
       bool createNew = false;
@@ -142,6 +144,7 @@ namespace FAC_Config.TwoFactorAuth
         { // explicitly call constructor with no initial owner, rather than default, to ensure we can get the lock.
           bool createdNew; // unused
           appMutex = new Mutex(false, mutexName, out createdNew, securitySettings);
+          s_appMutexes.Add(appMutex);
         }
         try
         {
