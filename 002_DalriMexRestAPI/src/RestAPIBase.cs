@@ -236,7 +236,8 @@ namespace DalriMex.RestAPI
 
             // Latin-1 turns each byte into one char, so lengths count bytes as Content-Length and
             // chunk sizes do; the body is decoded with its charset once it is complete.
-            Decoder decoder = Encoding.GetEncoding(28591).GetDecoder();
+            Encoding latin1 = Encoding.GetEncoding(28591);
+            Decoder decoder = latin1.GetDecoder();
 
             RestMessage response = new RestMessage();
             bool header_received = false;
@@ -317,7 +318,7 @@ namespace DalriMex.RestAPI
             {
                 response.content = data_s;
             }
-            response.content = Encoding.GetEncoding(response.charset).GetString(Encoding.GetEncoding(28591).GetBytes(response.content));
+            response.content = Encoding.GetEncoding(response.charset).GetString(latin1.GetBytes(response.content));
             response.content_length = response.content.Length;
 
             if (!header_received) throw new Exception("Invalid HTTP Header recieved");
