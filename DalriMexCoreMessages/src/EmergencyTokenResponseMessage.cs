@@ -33,7 +33,7 @@ namespace DalriMex.Core.Messages
             expandoVersion.Message = Message;
             expandoVersion.Result = Result;
             // Set after base.ToExpando, so this type code replaces any MessageType the base wrote.
-            expandoVersion.MessageType = (byte)19;
+            expandoVersion.MessageType = (byte)MessageType.EmergencyTokenResponse;
             return expandoVersion;
         }
     }

@@ -33,7 +33,7 @@ namespace DalriMex.Core.Messages
             expando.Result = Result;
 
             // Set after the base call, so this type tag replaces any the request wrote.
-            expando.MessageType = (byte)11;
+            expando.MessageType = (byte)MessageType.FetchOfflineOTPResponse;
             return expando;
         }
     }

@@ -31,7 +31,7 @@ namespace DalriMex.Core.Messages
             expando.Result = Result;
             expando.Wait = Wait;
             // Type code is stamped after the base fields, so it overrides any code the base set.
-            expando.MessageType = (byte) 13;
+            expando.MessageType = (byte) MessageType.PushNotificationResponse;
             return expando;
         }
     }

@@ -28,7 +28,7 @@ namespace DalriMex.Core.Messages
             dynamic expando = base.ToExpando();
             expando.Sid = Sid;
             // Set last so this code replaces whatever the base expando carried.
-            expando.MessageType = (byte) 17;
+            expando.MessageType = (byte) MessageType.SidResponse;
             return expando;
         }
     }

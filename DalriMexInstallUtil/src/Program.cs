@@ -1044,7 +1044,7 @@ namespace DalriMex.InstallUtil
             string msValueName = "ProhibitFallbacks";
 
             string smRegPath = @"SYSTEM\CurrentControlSet\Control\SafeBoot\Network";
-            string dalriMexKey = "TalviTra Agent";
+            string dalriMexKey = DALRIMEX_SERVICE_NAME;
             string smSubkey = smRegPath + "\\" + dalriMexKey;
             string defaultKey = "";
 

@@ -63,12 +63,12 @@ namespace DalriMex.Plugin.TwoFactorAuth
 						TimeoutTextBox.Text = Convert.ToString((int)Settings.Store.Auth_Timeout);
 
 						int authFailAction = Settings.Store.Auth_FailAction;
-						AuthFailAllowRB.Checked = authFailAction == 1;
+						AuthFailAllowRB.Checked = authFailAction == (int)Settings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW;
 						// Only the value 1 means allow; any other stored value, including unknown
 						// ones, selects block.
-						AuthFailBlockRB.Checked = !(authFailAction == 1);
+						AuthFailBlockRB.Checked = !(authFailAction == (int)Settings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW);
 						// The credential cache period applies only under the allow action.
-						CacheCredPeriodTB.Enabled = authFailAction == 1;
+						CacheCredPeriodTB.Enabled = authFailAction == (int)Settings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW;
 
 						// Used when the registry key or the value is absent.
 						int enableBits = PluginLoader.m_defaultPluginStates;	// Default
@@ -82,7 +82,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
 						// Only bit 64 of the plugin-state value drives this checkbox; other bits
 						// are ignored here.
-						this.checkPush.Checked = (enableBits & 64) != 0;
+						this.checkPush.Checked = (enableBits & PluginLoader.PushNotificationState) != 0;
 						bool allowAdmin = Settings.Store.Auth_AllowAdminOTP;
 						AllowAdminORCB.Checked = allowAdmin;
 						AdminORList.Enabled = allowAdmin;

@@ -73,11 +73,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
                     {
                         // Bit 0x40 holds the push notification state; the other bits in the mask
                         // are left as they were.
-                        pluginsEnabled |= 0x40;
+                        pluginsEnabled |= PluginLoader.PushNotificationState;
                     }
                     else
                     {
-                        pluginsEnabled &= ~0x40;
+                        pluginsEnabled &= ~PluginLoader.PushNotificationState;
                     }
                     RK.SetValue("27C65014-B660-4141-B9C4-9D35CFE99AE5", pluginsEnabled, Microsoft.Win32.RegistryValueKind.DWord);
                 }

@@ -461,7 +461,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 {
                     // A TimeSpan tick is 100 ns, so 30 seconds is 30 * 10,000,000 = 300,000,000
                     // ticks.
-                    tsDelay = new TimeSpan(lHotpDelay * 10000000); //10,000,000 ticks per second
+                    tsDelay = new TimeSpan(lHotpDelay * TimeSpan.TicksPerSecond);
                 }
                 else
                 {
@@ -479,7 +479,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
                 if (lTotpDelay > 0)
                 {
-                    tsDelay = new TimeSpan(lTotpDelay * 10000000); //10,000,000 ticks per second
+                    tsDelay = new TimeSpan(lTotpDelay * TimeSpan.TicksPerSecond);
                 }
                 else
                 {

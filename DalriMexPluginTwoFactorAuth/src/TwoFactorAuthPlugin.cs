@@ -1702,13 +1702,13 @@ namespace DalriMex.Plugin.TwoFactorAuth
             }
             switch (br.Code)
             {
-                case -1:
+                case (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_ERROR:
                     return true;
-                case 400:
+                case (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_BADREQUEST:
                     return true;
-                case 403:
+                case (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_FORBIDDEN:
                     return true;
-                case 500:
+                case (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_SERVERERROR:
                     return true;
                 default:
                     break;
@@ -1883,7 +1883,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
                 // Fail action 1 enables the cached-credential grace period.
                 int failAction = Settings.Store.Auth_FailAction;
-                bool allowCache = (failAction == 1);
+                bool allowCache = (failAction == (int)Settings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW);
                 if (br.Success && allowCache)
                 {
                     br = CheckCachedCredentialPeriod(tfa_user, br);
@@ -1943,7 +1943,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                     bool bEmergencyTokenUsed = br.Code == 0;
 
                     int failAction = Settings.Store.Auth_FailAction;
-                    bool allowCache = (failAction == 1);
+                    bool allowCache = (failAction == (int)Settings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW);
                     if (allowCache)
                     {
                         br = CheckCachedCredentialPeriod(tfa_user, br);

@@ -276,7 +276,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             var adminname = Settings.Store.Gen_AdminName;
             var retries = (int)Settings.Store.Auth_NumRetries;
             var timeout = (int)Settings.Store.Auth_Timeout;
-            var onfail = (int)Settings.Store.Auth_FailAction == 1;
+            var onfail = (int)Settings.Store.Auth_FailAction == (int)Settings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW;
             var key = Settings.Store.GetEncryptedSetting("Gen_RestAPIKey"); // REST API authentication key
             var verifyCert = Settings.Store.Gen_VerifyServerCert;
             var cacertfile = Settings.Store.Gen_CACertificateFile;
@@ -351,7 +351,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
                     if (!result.Success)
                     {
-                        if (result.Code == -1)
+                        if (result.Code == (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_ERROR)
                         {
                             return new BooleanResult
                             {
@@ -406,7 +406,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                     login.m_callbackObject = new TFAUser(m_creds.Domain, m_creds.UserName, m_creds.Password, false);
 
                     RestMessage result = authAccess.GetOfflineTokens(login);
-                    bRet = result?.code == 200;
+                    bRet = result?.code == (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OK;
 
                     if (bRet)
                     {
@@ -418,7 +418,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                         // being unreachable. A 400 is logged as a rejected request.
                         if (result == null)
                             offline = true;
-                        else if (result.code == 400)
+                        else if (result.code == (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_BADREQUEST)
                         {
                             if (result.content.Contains("valid realm"))
                             {
@@ -566,7 +566,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             {
                 return false;
             }
-            if (response == null || response.code != 200 || response.content == null)
+            if (response == null || response.code != (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OK || response.content == null)
             {
                 m_logger.Error("WriteEmergencyTokens: cannot proceed because of bad server response" +
                                 (response == null ? "" : ": " + response.code));
@@ -797,7 +797,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
         private int WriteOfflineTokens(RestMessage response, TFAUser tfa_user, ref string tokenType)
         {
             ulong u64Counter = 0;
-            if (response == null || response.code != 200 || response.content == null)
+            if (response == null || response.code != (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OK || response.content == null)
             {
                 m_logger.Error("WriteOfflineTokens: cannot proceed because of bad server response" +
                                 (response == null ? "" : ": " + response.code));
@@ -977,7 +977,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
         /// </summary>
         private bool WriteTokenInfo(RestMessage response, RestAPIAuth.UserObj user, int nServer)
         {
-            if (user == null || user.m_reqType != APIRequestType.TOKEN_INFO || response?.code != 200)
+            if (user == null || user.m_reqType != APIRequestType.TOKEN_INFO || response?.code != (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OK)
             {
                 return false;
             }

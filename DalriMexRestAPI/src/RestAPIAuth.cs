@@ -315,7 +315,7 @@ namespace DalriMex.RestAPI
                                     ret.Success = true;
                                     // 20002 matches the passthrough code returned for
                                     // allow-on-fail on credential checks.
-                                    ret.Code = 20002; // PASSTHROUGH CODE
+                                    ret.Code = (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OVERRIDE_UNAVAILABLE; // PASSTHROUGH CODE
                                     ret.Message = m_result_message;
                                     break;
                                 default:
@@ -544,7 +544,7 @@ namespace DalriMex.RestAPI
             {
                 api_type = "Bad API call";
                 m_logger.ErrorFormat("{0} {1}", m_tag, api_type);
-                return new RestMessage() { code = -1, content = api_type, content_length = api_type.Length };
+                return new RestMessage() { code = (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_ERROR, content = api_type, content_length = api_type.Length };
             }
 
             args.user_obj.m_hasPostAction = false;
@@ -616,14 +616,14 @@ namespace DalriMex.RestAPI
                 {
                     if (m_allow_on_fail)
                     {
-                        return new RestMessage() { code = 20002, content = api_type, content_length = api_type.Length };
+                        return new RestMessage() { code = (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OVERRIDE_UNAVAILABLE, content = api_type, content_length = api_type.Length };
                     }
                 }
-                return new RestMessage() { code = -1, content = api_type, content_length = api_type.Length };
+                return new RestMessage() { code = (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_ERROR, content = api_type, content_length = api_type.Length };
             }
             catch (ThreadAbortException ex2)
             {
-                return new RestMessage() { code = -1, content = "", content_length = 0 };
+                return new RestMessage() { code = (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_ERROR, content = "", content_length = 0 };
             }
         }
         private bool IsLastTry(int i)
@@ -634,7 +634,7 @@ namespace DalriMex.RestAPI
         {
             // 401 stops retries as well as success: a rejected credential is final, so another
             // server or try would not change it.
-            return response != null && (response.code == 200 || response.code == 202 || response.code == 401);
+            return response != null && (response.IsResponse2xx() || response.code == (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_UNAUTHORIZED);
         }
         private RestMessage TriesHelper(UserObj user_obj, string caller)
         {
@@ -671,7 +671,7 @@ namespace DalriMex.RestAPI
                                 if (m_allow_on_fail)
                                 {
                                     string text = "OTP verification failed because the destination is unavailable (timeout)";
-                                    return new RestMessage() { code = 20002, content = text, content_length = text.Length };
+                                    return new RestMessage() { code = (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OVERRIDE_UNAVAILABLE, content = text, content_length = text.Length };
                                 }
                             }
                             // A timeout with allow-on-fail off, or for a request type other than a
@@ -848,7 +848,7 @@ namespace DalriMex.RestAPI
             else
             {
                 RestMessage response = TriesHelper(user_obj, method);
-                if (response != null && response.code == 200)
+                if (response != null && response.code == (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OK)
                 {
                     m_logger.Info("Offline token retrieval was successful for user " + user_obj.m_username);
                 }
@@ -872,7 +872,7 @@ namespace DalriMex.RestAPI
             else
             {
                 RestMessage response = TriesHelper(user_obj, method);
-                if (response != null && response.code == 200)
+                if (response != null && response.code == (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_OK)
                 {
                     m_logger.Info("Emergency token retrieval was successful for user " + user_obj.m_username);
                 }

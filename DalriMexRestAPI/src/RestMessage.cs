@@ -41,7 +41,7 @@ namespace DalriMex.RestAPI
         public static readonly ReadOnlyCollection<(int, string, bool)> m_arrDefaultPhrase_s =
         new ReadOnlyCollection<(int, string, bool)>
         (new[] {
-            (-11, "Unknown Code", true),
+            ((int)ResultCode.RESTMSG_RESULT_CODE_UNKNOWN, "Unknown Code", true),
             ((int)ResultCode.RESTMSG_RESULT_CODE_ERROR, "Error", false),
             ((int)ResultCode.RESTMSG_RESULT_CODE_OK, "OK", true),
             ((int)ResultCode.RESTMSG_RESULT_CODE_ACCEPTED, "Accepted", true),

@@ -136,11 +136,11 @@ namespace FAC_Config
             tbTestIP.Text = ptIP;
 
             // Only the value 1 means allow; every other stored value shows as block.
-            bool authFailAllow = TFASettings.Store.Auth_FailAction == 1;
+            bool authFailAllow = TFASettings.Store.Auth_FailAction == (int)TFASettings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW;
             AuthFailAllowRB.Checked = authFailAllow;
             AuthFailBlockRB.Checked = !authFailAllow;
 
-            bool noTokenAllow = TFASettings.Store.Auth_NoUserTokenAction == 1;
+            bool noTokenAllow = TFASettings.Store.Auth_NoUserTokenAction == (int)TFASettings.NoUserTokenActions.AUTH_NO_TOKEN_ALLOW;
             AuthNoTokenAllowRB.Checked = noTokenAllow;
             AuthNoTokenBlockRB.Checked = !noTokenAllow;
 
@@ -485,7 +485,7 @@ namespace FAC_Config
 
             TFASettings.Store.Auth_Timeout = Convert.ToInt32(TimeoutTextBox.Text.Trim());
             TFASettings.Store.Auth_NumRetries = Convert.ToInt32(RetriesTextBox.Text.Trim());
-            TFASettings.Store.Auth_FailAction = AuthFailAllowRB.Checked ? 1 : 0;
+            TFASettings.Store.Auth_FailAction = (int)(AuthFailAllowRB.Checked ? TFASettings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW : TFASettings.AuthFailActions.AUTH_FAIL_ACTION_BLOCK);
 
             int pushTimeout = Convert.ToInt32(PushTimeoutTextBox.Text.Trim());
             // The clamp repeats the 0..1800 range that validation enforces, so the stored push
@@ -498,8 +498,8 @@ namespace FAC_Config
 
             // This value is the no-token action, 1 for allow and 0 for block, matching how
             // LoadSettings reads it.
-            int protectionIsDisabled = AuthNoTokenAllowRB.Checked ? 1 : 0;
-            TFASettings.Store.Auth_NoUserTokenAction = protectionIsDisabled;
+            int noUserTokenAction = (int)(AuthNoTokenAllowRB.Checked ? TFASettings.NoUserTokenActions.AUTH_NO_TOKEN_ALLOW : TFASettings.NoUserTokenActions.AUTH_NO_TOKEN_BLOCK);
+            TFASettings.Store.Auth_NoUserTokenAction = noUserTokenAction;
 
             // Written as 1 for everyone, -1 for all but the test IP and 0 for enabled, the same
             // encoding LoadSettings reads.

@@ -123,8 +123,8 @@ namespace FAC_Config.TwoFactorAuth
       settingsObject.SetDefault("Auth_ProtectionDisabled", 0);
       settingsObject.SetDefault("Auth_NumRetries", 3);
       settingsObject.SetDefault("Auth_Timeout", 5);
-      settingsObject.SetDefault("Auth_FailAction", 0);
-      settingsObject.SetDefault("Auth_NoUserTokenAction", 0);
+      settingsObject.SetDefault("Auth_FailAction", (int)AuthFailActions.AUTH_FAIL_ACTION_BLOCK);
+      settingsObject.SetDefault("Auth_NoUserTokenAction", (int)NoUserTokenActions.AUTH_NO_TOKEN_BLOCK);
       settingsObject.SetDefault("Auth_CacheCredPeriod", 30);
       settingsObject.SetDefault("Auth_TestIP", "");
       settingsObject.SetDefault("Auth_RealmBased", false);
