@@ -114,12 +114,12 @@ namespace DalriMex.InstallUtil
         {
             // Set ACLs on the agent and plugin registry keys
             string facSubKey = "SOFTWARE\\Garleto\\DalriMex_v1.0";
-            string magicAsiSubKey = "SOFTWARE\\Garleto\\DalriMex_v1.0\\Plugins\\27c65014-b660-4141-b9c4-9d35cfe99ae5";
+            string pluginSubKey = "SOFTWARE\\Garleto\\DalriMex_v1.0\\Plugins\\27c65014-b660-4141-b9c4-9d35cfe99ae5";
 
             // CreateSubKey inside SetRegistryAcls creates these keys if absent, so both exist
             // before any setting is validated.
             SetRegistryAcls(facSubKey);
-            SetRegistryAcls(magicAsiSubKey);
+            SetRegistryAcls(pluginSubKey);
 
             // Validate Registry and settings
             ValidateRegistrySettingsFromInstaller();
@@ -128,19 +128,19 @@ namespace DalriMex.InstallUtil
 
             RegisterAndEnableCredentialProvider();
 
-            // A missing setting leaves proh false. With force false, ProhibitSafeModeFallbacks
-            // then returns without touching the registry.
-            bool proh = false;
+            // A missing setting leaves disableMSPasswordProvider false. With force false,
+            // ProhibitSafeModeFallbacks then returns without touching the registry.
+            bool disableMSPasswordProvider = false;
             try
             {
                 // Only KeyNotFoundException is absorbed; any other failure propagates to Main.
-                proh = Settings.Get.DisableMSPasswordProvider;
+                disableMSPasswordProvider = Settings.Get.DisableMSPasswordProvider;
             }
             catch (KeyNotFoundException)
             {
                 // Doesn't exist..it will get set properly in user GUI
             }
-            ProhibitSafeModeFallbacks(proh, false);
+            ProhibitSafeModeFallbacks(disableMSPasswordProvider, false);
 
             SetFileSystemAcls();
         }
@@ -764,9 +764,9 @@ namespace DalriMex.InstallUtil
                             Directory.Delete(bad);
                         }
                     }
-                    catch (Exception sub2e)
+                    catch (Exception ex)
                     {
-                        m_logger.ErrorFormat("Failed to delete the old plugin path: {0}. Stacktrace: {1}", bad, sub2e.StackTrace);
+                        m_logger.ErrorFormat("Failed to delete the old plugin path: {0}. Stacktrace: {1}", bad, ex.StackTrace);
                     }
                 }
             }
@@ -821,10 +821,10 @@ namespace DalriMex.InstallUtil
             // added to. Users get ReadAndExecute only on the configuration exe and its .config
             // file, and ReadData only on the install and log folders. Everything else is left to
             // Administrators and SYSTEM.
-            FileSystemAccessRule rulere = new FileSystemAccessRule(USERS_GROUP, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
-            FileSystemAccessRule ruleru = new FileSystemAccessRule(USERS_GROUP, FileSystemRights.ReadData, AccessControlType.Allow);
-            FileSystemAccessRule ruleae = new FileSystemAccessRule(ADMIN_GROUP, FileSystemRights.FullControl, AccessControlType.Allow);
-            FileSystemAccessRule ruleae2 = new FileSystemAccessRule(SYSTEM_ACCT, FileSystemRights.FullControl, AccessControlType.Allow);
+            FileSystemAccessRule usersReadExecuteRule = new FileSystemAccessRule(USERS_GROUP, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
+            FileSystemAccessRule usersReadDataRule = new FileSystemAccessRule(USERS_GROUP, FileSystemRights.ReadData, AccessControlType.Allow);
+            FileSystemAccessRule adminsFullControlRule = new FileSystemAccessRule(ADMIN_GROUP, FileSystemRights.FullControl, AccessControlType.Allow);
+            FileSystemAccessRule systemFullControlRule = new FileSystemAccessRule(SYSTEM_ACCT, FileSystemRights.FullControl, AccessControlType.Allow);
             
 
             // Depth-first: subfolders and files are secured before the folder itself.
@@ -842,15 +842,15 @@ namespace DalriMex.InstallUtil
                 // If the file is configuration GUI, set that ACL
                 if (file.FullName == Path.Combine(DALRIMEX_FULL_PATH, DALRIMEX_CONFIG_EXE))
                 {
-                    fSecurity.AddAccessRule(rulere);
+                    fSecurity.AddAccessRule(usersReadExecuteRule);
                 }
                 // If the file is the configuration GUI configuration file, set that ACL
                 if (file.FullName == Path.Combine(DALRIMEX_FULL_PATH, DALRIMEX_CONFIG_EXE+".config"))
                 {
-                    fSecurity.AddAccessRule(rulere);
+                    fSecurity.AddAccessRule(usersReadExecuteRule);
                 }
-                fSecurity.AddAccessRule(ruleae);
-                fSecurity.AddAccessRule(ruleae2);
+                fSecurity.AddAccessRule(adminsFullControlRule);
+                fSecurity.AddAccessRule(systemFullControlRule);
                 file.SetAccessControl(fSecurity);
             }
             // Now add appropriate ACLs to directory
@@ -859,14 +859,14 @@ namespace DalriMex.InstallUtil
             dSecurity.SetAccessRuleProtection(true, false);
             if (directory.FullName == DALRIMEX_FULL_PATH)
             {
-                dSecurity.AddAccessRule(ruleru);
+                dSecurity.AddAccessRule(usersReadDataRule);
             }
             if (directory.FullName == Path.Combine(DALRIMEX_FULL_PATH, "log"))
             {
-                dSecurity.AddAccessRule(ruleru);
+                dSecurity.AddAccessRule(usersReadDataRule);
             }
-            dSecurity.AddAccessRule(ruleae);
-            dSecurity.AddAccessRule(ruleae2);
+            dSecurity.AddAccessRule(adminsFullControlRule);
+            dSecurity.AddAccessRule(systemFullControlRule);
             directory.SetAccessControl(dSecurity);
             m_logger.DebugFormat("Setting ACLS on {0}", directory.Name);
         }
@@ -900,19 +900,19 @@ namespace DalriMex.InstallUtil
                     m_logger.InfoFormat("Setting ACLs on {0}", key.Name);
 
                     // Give "Users" only "Read" and "Execute" rights
-                    RegistryAccessRule ruleau = new RegistryAccessRule(USERS_GROUP,
+                    RegistryAccessRule usersReadRule = new RegistryAccessRule(USERS_GROUP,
                         RegistryRights.ExecuteKey,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                         PropagationFlags.None, AccessControlType.Allow);
 
                     // Give "Administrators" group full access
-                    RegistryAccessRule ruleea = new RegistryAccessRule(ADMIN_GROUP,
+                    RegistryAccessRule adminsFullControlRule = new RegistryAccessRule(ADMIN_GROUP,
                         RegistryRights.FullControl,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                         PropagationFlags.None, AccessControlType.Allow);
 
                     // Give SYSTEM account full access
-                    RegistryAccessRule ruleea2 = new RegistryAccessRule(SYSTEM_ACCT,
+                    RegistryAccessRule systemFullControlRule = new RegistryAccessRule(SYSTEM_ACCT,
                         RegistryRights.FullControl,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                         PropagationFlags.None, AccessControlType.Allow);
@@ -921,36 +921,36 @@ namespace DalriMex.InstallUtil
                     // them. Existing explicit entries stay, apart from Users on non-base keys. The
                     // plugin key is a child of the base key, so blocking inheritance also removes
                     // the Users read rule it would otherwise inherit.
-                    RegistrySecurity fSecurity = key.GetAccessControl();
+                    RegistrySecurity keySecurity = key.GetAccessControl();
 
                     if (m_logger.IsDebugEnabled)
                     {
                         m_logger.DebugFormat("{0} before update:", key.Name);
-                        ShowSecurity(fSecurity);
+                        ShowSecurity(keySecurity);
                     }
 
-                    fSecurity.SetAccessRuleProtection(true, false);
-                    fSecurity.AddAccessRule(ruleea);
-                    fSecurity.AddAccessRule(ruleea2);
+                    keySecurity.SetAccessRuleProtection(true, false);
+                    keySecurity.AddAccessRule(adminsFullControlRule);
+                    keySecurity.AddAccessRule(systemFullControlRule);
 
                     // Add "Read + Execute" for Users
                     if (subkey.Equals(facSubKey))
                     {
                         // Only the exact base key path (ordinal, case-sensitive compare) gets
                         // Users read access. Every other key has all Users allow rules removed.
-                        fSecurity.AddAccessRule(ruleau);
+                        keySecurity.AddAccessRule(usersReadRule);
                     }
                     else
                     {
-                        fSecurity.RemoveAccessRuleAll(ruleau);
+                        keySecurity.RemoveAccessRuleAll(usersReadRule);
                     }
 
-                    key.SetAccessControl(fSecurity);
+                    key.SetAccessControl(keySecurity);
 
                     if (m_logger.IsDebugEnabled)
                     {
                         m_logger.DebugFormat("{0} after update: ", key.Name);
-                        ShowSecurity(fSecurity);
+                        ShowSecurity(keySecurity);
                     }
                 }
             }
@@ -1044,8 +1044,8 @@ namespace DalriMex.InstallUtil
             string msValueName = "ProhibitFallbacks";
 
             string smRegPath = @"SYSTEM\CurrentControlSet\Control\SafeBoot\Network";
-            string dalriMexKey = DALRIMEX_SERVICE_NAME;
-            string smSubkey = smRegPath + "\\" + dalriMexKey;
+            string serviceKey = DALRIMEX_SERVICE_NAME;
+            string smSubkey = smRegPath + "\\" + serviceKey;
             string defaultKey = "";
 
             // Modify Credential Provider Fallback Key
@@ -1092,7 +1092,7 @@ namespace DalriMex.InstallUtil
                         m_logger.Debug("Disabling TalviTra Agent Service in Safe Mode w/ Networking");
                         // With false, a missing subkey is not an error. The delete is not
                         // recursive and throws if the subkey has children.
-                        key.DeleteSubKey(dalriMexKey, false);
+                        key.DeleteSubKey(serviceKey, false);
                     }
                 }
             }

@@ -46,19 +46,19 @@ namespace DalriMex.Plugin.TwoFactorAuth
         {
             // The certificate file, subject name and browse controls are editable only while
             // verification is checked.
-            var caVfySet = VerifyCACertCheckBox.CheckState == CheckState.Checked;
-            CACertFileTextBox.Enabled = caVfySet;
-            ServerSubjNameTextBox.Enabled = caVfySet;
-            CACertFileBrowseButton.Enabled = caVfySet;
+            var verifyCert = VerifyCACertCheckBox.CheckState == CheckState.Checked;
+            CACertFileTextBox.Enabled = verifyCert;
+            ServerSubjNameTextBox.Enabled = verifyCert;
+            CACertFileBrowseButton.Enabled = verifyCert;
             this.Dirty = true;
         }
 
         private void VerifyCACertCheckBox2_CheckedChanged(object sender, EventArgs e)
         {
-            var caVfySet = VerifyCACertCheckBox2.CheckState == CheckState.Checked;
-            CACertFileTextBox2.Enabled = caVfySet;
-            ServerSubjNameTextBox2.Enabled = caVfySet;
-            CACertFileBrowseButton2.Enabled = caVfySet;
+            var verifyCert = VerifyCACertCheckBox2.CheckState == CheckState.Checked;
+            CACertFileTextBox2.Enabled = verifyCert;
+            ServerSubjNameTextBox2.Enabled = verifyCert;
+            CACertFileBrowseButton2.Enabled = verifyCert;
             this.Dirty = true;
         }
 

@@ -194,7 +194,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                         }
                         else if(item.Length >= 12) //possibly has a delete flag
                         {
-                            bool SpecialCase = false;
+                            bool isUsedToken = false;
 
                             // Keys that do not parse as a whole still count as used tokens when
                             // their first six characters form a valid yyMMdd date; whatever
@@ -207,24 +207,24 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                     // twelve-character key such as a date plus six characters
                                     // matches, while the thirteen-character keys written by
                                     // ForbidUsedEmergencyTokens do not.
-                                    SpecialCase = item.Length == FTK_EMERGENCY_DATE_SZ + 6; //has 6 character salt (as opposed to being fully removed)
+                                    isUsedToken = item.Length == FTK_EMERGENCY_DATE_SZ + 6; //has 6 character salt (as opposed to being fully removed)
                                 }
                                 else if (usedOnes == 3)
                                 {
                                     // usedOnes == 3 ignores the suffix length and takes any used
                                     // key whose date has passed, so RemoveExpiredEmergencyTokens
                                     // also clears forbidden keys.
-                                    SpecialCase = (difference < 0); //used emergency tokens?
+                                    isUsedToken = (difference < 0); //used emergency tokens?
                                 }
                                 else
                                 {
                                     // Any other usedOnes value picks only thirteen-character keys,
                                     // the date plus seven characters, which is the shape a
                                     // forbidden key has after a "0" is appended.
-                                    SpecialCase = item.Length == FTK_EMERGENCY_DATE_SZ + 7; //has 7 character salt (as opposed to being fully removed)
+                                    isUsedToken = item.Length == FTK_EMERGENCY_DATE_SZ + 7; //has 7 character salt (as opposed to being fully removed)
                                 }
 
-                                if (SpecialCase)
+                                if (isUsedToken)
                                 {
                                     used[item] = (string) eTokenSetting[item];
                                 }
@@ -370,11 +370,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 {
                     // The period is in days, compared against TotalDays since the last logon; 0
                     // means the cache never expires.
-                    int cachePeriodEndDel = Settings.Store.EU_UserGroupCachePeriod;
+                    int cachePeriodDays = Settings.Store.EU_UserGroupCachePeriod;
                     var useCachedData = false;
 
                     // User group caching NEVER expires
-                    if (cachePeriodEndDel == 0) 
+                    if (cachePeriodDays == 0) 
                     {
                         m_logger.DebugFormat("User group cache never expires - using cached data.");
                         useCachedData = true;
@@ -389,7 +389,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                             var duration = DateTime.UtcNow - lastLogon;
 
                             var lastLogonAge = duration.TotalDays;
-                            m_logger.DebugFormat("User Group Cache Age: {0}, validity period: {1}", lastLogonAge, cachePeriodEndDel);
+                            m_logger.DebugFormat("User Group Cache Age: {0}, validity period: {1}", lastLogonAge, cachePeriodDays);
 
                             // A logon time in the future, for example after a clock change, is
                             // treated as invalid instead of as fresh.
@@ -397,7 +397,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                             {
                                 m_logger.DebugFormat("Last logon was in the future - cannot consider user group cache valid.");
                             }
-                            else if (lastLogonAge < cachePeriodEndDel) 
+                            else if (lastLogonAge < cachePeriodDays) 
                             {
                                 useCachedData = true;
                             }
@@ -418,11 +418,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
                         {
                             if (kind == CACHE_KIND.GROUPS)
                             {
-                                var sTmp = (string) RegistrySetting.Groups;
-                                m_logger.DebugFormat("Cached groups for user {0}: {1}", CanonicalUser, sTmp);
+                                var cachedGroups = (string) RegistrySetting.Groups;
+                                m_logger.DebugFormat("Cached groups for user {0}: {1}", CanonicalUser, cachedGroups);
 								// The comparer makes group membership checks case-insensitive on
 								// the cached set.
-								var hashsetUserGroups = new HashSet<string>(sTmp.Split(','), StringComparer.OrdinalIgnoreCase);
+								var hashsetUserGroups = new HashSet<string>(cachedGroups.Split(','), StringComparer.OrdinalIgnoreCase);
 								return hashsetUserGroups;
                             }
 

@@ -233,8 +233,8 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
             try
             {
-                string ns = ((NTAccount)si.Translate(typeof(NTAccount))).Value;
-                groups.Add(ns);
+                string accountName = ((NTAccount)si.Translate(typeof(NTAccount))).Value;
+                groups.Add(accountName);
             }
             catch (IdentityNotMappedException)
             {
@@ -1370,13 +1370,13 @@ namespace DalriMex.Plugin.TwoFactorAuth
             // Entries that do not match a group are treated as container suffixes of the DN. For
             // example, "OU=Svc,DC=x,DC=y" exempts every DN ending with it. An empty dn matches
             // only empty entries, and those are skipped.
-            foreach (string E in exemptGroups)
+            foreach (string exemptEntry in exemptGroups)
             {
-                if (!string.IsNullOrWhiteSpace(E) && dn.EndsWith(E, StringComparison.CurrentCultureIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(exemptEntry) && dn.EndsWith(exemptEntry, StringComparison.CurrentCultureIgnoreCase))
                 {
                     if (logger != null)
                     {
-                        logger.DebugFormat("User {0} has an OU ({1}) exemption from Two Factor Authentication", canon, E);
+                        logger.DebugFormat("User {0} has an OU ({1}) exemption from Two Factor Authentication", canon, exemptEntry);
                     }
                     return PutShortCacheCheckGroupExemptions(new BooleanResult()
                     {

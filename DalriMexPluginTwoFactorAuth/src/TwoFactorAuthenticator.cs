@@ -589,19 +589,19 @@ namespace DalriMex.Plugin.TwoFactorAuth
             {
                 var keyhash = RegistryUtils.GetHashingKey();
                 var hash = string.Format("{0},{1}", tokens[0], tokens[1]);
-                var user2 = (user.m_callbackObject as TFAUser);
-                if (!TryToMatchHashes(user2.Username.ToLower(), hash, sha, keyhash))
+                var tfa_user = user.m_callbackObject as TFAUser;
+                if (!TryToMatchHashes(tfa_user.Username.ToLower(), hash, sha, keyhash))
                 {
                     m_logger.ErrorFormat("Unable to validate server response - shared secret appears to be incorrect");
                     return false;
                 }
 
-                user2.RemoveExpiredEmergencyTokens();
+                tfa_user.RemoveExpiredEmergencyTokens();
 
-                byte[] bcipherKey = user2.EncryptionKey;
+                byte[] bcipherKey = tfa_user.EncryptionKey;
                 byte[] hashingsalt = Convert.FromBase64String(RegistryUtils.GetHashingKeySalt());
 
-                user2.SetEncryptionFingerprint(keyhash, hashingsalt, bcipherKey);
+                tfa_user.SetEncryptionFingerprint(keyhash, hashingsalt, bcipherKey);
 
                 var tokenlist = resp.tokens.token_list;
 
@@ -627,7 +627,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                     {
                         enc = EncodeEmergencyToken(bcipherKey, sb.ToString());
                         sb.Clear();
-                        error = string.IsNullOrEmpty(enc) || !user2.StoreEmergencyToken(date, enc) || error;
+                        error = string.IsNullOrEmpty(enc) || !tfa_user.StoreEmergencyToken(date, enc) || error;
                         date = token[1];
                     }
                     // Stored line format is "salt,hash,yymmdd", which is what
@@ -644,7 +644,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 {
                     enc = EncodeEmergencyToken(bcipherKey, sb.ToString());
 
-                    error = string.IsNullOrEmpty(enc) || !user2.StoreEmergencyToken(date, enc) || error;
+                    error = string.IsNullOrEmpty(enc) || !tfa_user.StoreEmergencyToken(date, enc) || error;
                 }
                 else
                 {
@@ -659,8 +659,8 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
                 // The next refresh is set to midnight UTC of the following day.
                 var now = DateTime.UtcNow + new TimeSpan(24, 0, 0);
-                user2.NextUpdateTime = new DateTime(now.Year, now.Month, now.Day);
-                user2.NextEmergencyTokenDate = resp.tokens.next_date;
+                tfa_user.NextUpdateTime = new DateTime(now.Year, now.Month, now.Day);
+                tfa_user.NextEmergencyTokenDate = resp.tokens.next_date;
             }
             return true;
         }
@@ -805,17 +805,17 @@ namespace DalriMex.Plugin.TwoFactorAuth
             }
 
             string path = AppDomain.CurrentDomain.BaseDirectory;
-            path += (tfa_user as TFAUser).CanonicalFilepath;
+            path += tfa_user.CanonicalFilepath;
             // The token directory is created with full control granted only to LocalSystem and
             // Administrators, inherited by the files inside it.
             if (!Directory.Exists(path))
             {
-                var psd = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+                var localSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
                 var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 var inherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
 
-                var psdAccessRule = new FileSystemAccessRule(
-                    psd,
+                var localSystemAccessRule = new FileSystemAccessRule(
+                    localSystem,
                     FileSystemRights.FullControl,
                     inherit,
                     PropagationFlags.None,
@@ -828,11 +828,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
                     PropagationFlags.None,
                     AccessControlType.Allow);
 
-                var directoryInfo = new DirectorySecurity();
-                directoryInfo.AddAccessRule(psdAccessRule);
-                directoryInfo.AddAccessRule(administratorsAccessRule);
+                var directorySecurity = new DirectorySecurity();
+                directorySecurity.AddAccessRule(localSystemAccessRule);
+                directorySecurity.AddAccessRule(administratorsAccessRule);
 
-                Directory.CreateDirectory(path, directoryInfo);
+                Directory.CreateDirectory(path, directorySecurity);
             }
 
             // The file name is the current FILETIME in ticks, which makes it unique per write and
@@ -986,8 +986,8 @@ namespace DalriMex.Plugin.TwoFactorAuth
                 key.SetValue(version_s, response.version == null ? "" : response.version);
 
                 var o = JObject.Parse(response.content);
-                var allowed_drift = o?["allowed_drift_hotp"];
-                if (allowed_drift == null)
+                var infoValue = o?["allowed_drift_hotp"];
+                if (infoValue == null)
                 {
                     m_logger.Error("Invalid JSON server response");
                     return false;
@@ -1055,12 +1055,12 @@ namespace DalriMex.Plugin.TwoFactorAuth
                             // key, all others to the plugin key.
                             foreach (KeyValuePair<string, (string, bool, int)> item in mp_Info2Registry_s)
                             {
-                                allowed_drift = o?[item.Key];
-                                if (allowed_drift != null)
+                                infoValue = o?[item.Key];
+                                if (infoValue != null)
                                 {
                                     Boolean bString = true;
                                     string str = "";
-                                    ulong defaultVal = 0;
+                                    ulong numericValue = 0;
                                     switch (item.Value.Item3)
                                     {
                                         case 1:
@@ -1068,15 +1068,15 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                             // A JSON value that is not numeric makes this cast
                                             // throw. The timestamp and preferred server have
                                             // already been written by then.
-                                            defaultVal = (ulong)allowed_drift;
+                                            numericValue = (ulong)infoValue;
                                             break;
                                         case 2:
                                             bString = false;
-                                            if (((string)allowed_drift).ToUpper() == "TRUE")
-                                                defaultVal = 1UL;
+                                            if (((string)infoValue).ToUpper() == "TRUE")
+                                                numericValue = 1UL;
                                             break;
                                         default:
-                                            str = (string)allowed_drift;
+                                            str = (string)infoValue;
                                             break;
                                     }
 
@@ -1089,7 +1089,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                                 regkeyToSet.SetValue(item.Value.Item1, str);
                                             } else
                                             {
-                                                regkeyToSet.SetValue(item.Value.Item1, defaultVal, RegistryValueKind.DWord);
+                                                regkeyToSet.SetValue(item.Value.Item1, numericValue, RegistryValueKind.DWord);
                                             }
                                         }
                                     } else
@@ -1099,7 +1099,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                             key.SetValue(item.Value.Item1, str);
                                         } else
                                         {
-                                            key.SetValue(item.Value.Item1, defaultVal, RegistryValueKind.DWord);
+                                            key.SetValue(item.Value.Item1, numericValue, RegistryValueKind.DWord);
                                         }
 
                                     }
@@ -1244,7 +1244,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
             string path = AppDomain.CurrentDomain.BaseDirectory;
 
-            path += (tfa_user as TFAUser).CanonicalFilepath;
+            path += tfa_user.CanonicalFilepath;
 
             if (!Directory.Exists(path))
             {
@@ -1257,7 +1257,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             files.Sort();
 
             if (files.Count == 0)
-                m_logger.InfoFormat("No offline tokens available for {0}", (tfa_user as TFAUser).CanonicalUser);
+                m_logger.InfoFormat("No offline tokens available for {0}", tfa_user.CanonicalUser);
 
             byte[] key = RegistryUtils.GetHashingKey();
             Dictionary<string, bool> toDelete = new Dictionary<string, bool>();
@@ -1273,11 +1273,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
                 if (File.Exists(filepath))
                 {
-                    var encryptionType = string.Empty;
-                    var window = TIMESTEP_UNSET;
-                    var filewnd = 0UL;
+                    var tokenMode = string.Empty;
+                    var timeStep = TIMESTEP_UNSET;
+                    var fileWindow = 0UL;
                     var drift = DRIFT_UNSET;
-                    var filetol = -1;
+                    var fileTolerance = -1;
 
                     // get UTC unix time since epoch
                     TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1);
@@ -1287,7 +1287,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                     {
                         using (var provider = new AesManaged())
                         {
-                            var bcipherKey = (tfa_user as TFAUser).EncryptionKey;
+                            var bcipherKey = tfa_user.EncryptionKey;
                             byte[] aesIV = new byte[provider.IV.Length];
                             try
                             {
@@ -1313,29 +1313,29 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                                 // The header must start with "Mode:". Any other
                                                 // first line means the file cannot be read as
                                                 // tokens, so reading stops.
-                                                if (string.IsNullOrEmpty(encryptionType) && line.StartsWith("Mode:"))
+                                                if (string.IsNullOrEmpty(tokenMode) && line.StartsWith("Mode:"))
                                                 {
-                                                    encryptionType = line.Substring(line.IndexOf(": ") + 2).Trim().ToUpper();
+                                                    tokenMode = line.Substring(line.IndexOf(": ") + 2).Trim().ToUpper();
                                                 }
 
-                                                if (string.IsNullOrEmpty(encryptionType) && !line.StartsWith("Mode:"))
+                                                if (string.IsNullOrEmpty(tokenMode) && !line.StartsWith("Mode:"))
                                                 {
                                                     break;
                                                 }
 
-                                                if (filewnd == 0 && line.StartsWith("Window:"))
+                                                if (fileWindow == 0 && line.StartsWith("Window:"))
                                                 {
-                                                    filewnd = ulong.Parse(line.Substring(line.IndexOf(": ") + 2).Trim());
+                                                    fileWindow = ulong.Parse(line.Substring(line.IndexOf(": ") + 2).Trim());
                                                 }
 
-                                                if (filetol == -1 && line.StartsWith("Tolerance:"))
+                                                if (fileTolerance == -1 && line.StartsWith("Tolerance:"))
                                                 {
-                                                    filetol = int.Parse(line.Substring(line.IndexOf(": ") + 2).Trim());
+                                                    fileTolerance = int.Parse(line.Substring(line.IndexOf(": ") + 2).Trim());
                                                 }
 
-                                                if (window == TIMESTEP_UNSET && line.StartsWith("Step:"))
+                                                if (timeStep == TIMESTEP_UNSET && line.StartsWith("Step:"))
                                                 {
-                                                    window = uint.Parse(line.Substring(line.IndexOf(": ") + 2).Trim());
+                                                    timeStep = uint.Parse(line.Substring(line.IndexOf(": ") + 2).Trim());
                                                 }
 
                                                 if (drift == DRIFT_UNSET && line.StartsWith("Drift:"))
@@ -1347,16 +1347,16 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                                 // Window and Step are known. Step is written before
                                                 // Window, so at that point Drift and Tolerance are
                                                 // already parsed as well.
-                                                if (!hashfound && filewnd != 0 && window != TIMESTEP_UNSET)
+                                                if (!hashfound && fileWindow != 0 && timeStep != TIMESTEP_UNSET)
                                                 {
-                                                    m_logger.DebugFormat("Current time: {0}, File Window: {1}, TimeStep: {2}, Drift: {3}", epoch, filewnd, window, drift);
+                                                    m_logger.DebugFormat("Current time: {0}, File Window: {1}, TimeStep: {2}, Drift: {3}", epoch, fileWindow, timeStep, drift);
 
-                                                    if (encryptionType.Equals("TOTP"))
+                                                    if (tokenMode.Equals("TOTP"))
                                                     {
                                                         // If the window starts after the current time, every
                                                         // token in the file is future-dated, so the file is
                                                         // skipped.
-                                                        if (epoch < filewnd)
+                                                        if (epoch < fileWindow)
                                                         {
                                                             m_logger.Debug("This token file only contains future-dated tokens, skipping.");
                                                             break;
@@ -1367,11 +1367,11 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                                         // with drift 0, tolerance 2, step 30, window 1000
                                                         // and now 1095, the index is 0+2+1 + (95/30=3) = 6,
                                                         // so lines 4 through 8 are tried.
-                                                        tokenNum = (ulong)(drift + filetol + 1) + ((epoch - filewnd) / window);
+                                                        tokenNum = (ulong)(drift + fileTolerance + 1) + ((epoch - fileWindow) / timeStep);
                                                         m_logger.DebugFormat("Time implies we should use token {0}", tokenNum);
-                                                        m_logger.DebugFormat("Tolerance is {0} so start at {1}", filetol, tokenNum - (uint)filetol);
+                                                        m_logger.DebugFormat("Tolerance is {0} so start at {1}", fileTolerance, tokenNum - (uint)fileTolerance);
                                                     }
-                                                    else if (encryptionType.Equals("HOTP"))
+                                                    else if (tokenMode.Equals("HOTP"))
                                                     {
                                                         tokenNum = 1;
 
@@ -1386,7 +1386,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
                                                         m_logger.DebugFormat("Counter is currently {0}, start on token {1}", counter, tokenNum);
                                                     }
-                                                    tokenType = encryptionType;
+                                                    tokenType = tokenMode;
                                                     hashfound = true;
                                                 }
 
@@ -1396,20 +1396,20 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
                                                     // For TOTP the search starts tolerance tokens before
                                                     // the computed index. If tokenNum is smaller than
-                                                    // filetol, the unsigned subtraction wraps, so n
+                                                    // fileTolerance, the unsigned subtraction wraps, so n
                                                     // never reaches the lower bound and no line is
                                                     // tried.
-                                                    if (encryptionType.Equals("TOTP") && n < tokenNum - (uint)filetol)
+                                                    if (tokenMode.Equals("TOTP") && n < tokenNum - (uint)fileTolerance)
                                                     {
                                                         continue;
                                                     }
 
-                                                    if (encryptionType.Equals("HOTP") && n < tokenNum)
+                                                    if (tokenMode.Equals("HOTP") && n < tokenNum)
                                                     {
                                                         continue;
                                                     }
 
-                                                    if (n > tokenNum + (uint)filetol)
+                                                    if (n > tokenNum + (uint)fileTolerance)
                                                     {
                                                         break;
                                                     }
@@ -1422,15 +1422,15 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                                     {
                                                         match_found = true;
 
-                                                        if (encryptionType.Equals("HOTP"))
+                                                        if (tokenMode.Equals("HOTP"))
                                                         {
                                                             // The stored HOTP counter becomes the file window
                                                             // plus the matched line number, so a later call
                                                             // starts after this token.
-                                                            counter = filewnd + Math.Max(0, n);
+                                                            counter = fileWindow + Math.Max(0, n);
                                                         }
 
-                                                        if (encryptionType.Equals("TOTP"))
+                                                        if (tokenMode.Equals("TOTP"))
                                                         {
                                                             var oldCounter = counter;
 
@@ -1438,7 +1438,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                                                             // slot. If it is not after the previous counter, that
                                                             // time slot or a later one was already accepted, and the
                                                             // match is rejected as a replay.
-                                                            counter = filewnd + window * (ulong)Math.Max(0, (long)n - (long)drift);
+                                                            counter = fileWindow + timeStep * (ulong)Math.Max(0, (long)n - (long)drift);
                                                             if (counter <= oldCounter)
                                                             {
                                                                 m_logger.Error("Token matched, however authentication is not permitted as replay was detected.");
@@ -1509,17 +1509,17 @@ namespace DalriMex.Plugin.TwoFactorAuth
         /// </summary>
         private bool TryToMatchHashes(string input, string target, SHA256Managed sha, byte[] key)
         {
-            var tstcode = target.Substring(0, target.IndexOf(","));
-            var tsthash = target.Substring(target.IndexOf(",") + 1);
+            var saltB64 = target.Substring(0, target.IndexOf(","));
+            var expectedHash = target.Substring(target.IndexOf(",") + 1);
 
-            byte[] now = Convert.FromBase64String(tstcode);
-            var tstring = now
+            byte[] salt = Convert.FromBase64String(saltB64);
+            var hashInput = salt
                 .Concat(key)
                 .Concat(Encoding.ASCII.GetBytes(input)).ToArray();
 
             // BitConverter gives "AB-CD-..."; dashes are stripped and the result lowercased so it
             // can be compared with the stored hex with an ordinal Equals.
-            return BitConverter.ToString(sha.ComputeHash(tstring)).Replace("-", string.Empty).ToLower().Equals(tsthash);
+            return BitConverter.ToString(sha.ComputeHash(hashInput)).Replace("-", string.Empty).ToLower().Equals(expectedHash);
         }
     }
 }

@@ -1072,25 +1072,25 @@ namespace DalriMex.RestAPI
                 // An unset value defaults to "%m", the machine name; %m, %n, %r and %i are
                 // replaced in that order.
                 string ua_value = o == null ? "%m" : (string)o;
-                var macRegex = "\\%m";
-                if (Regex.IsMatch(ua_value, macRegex))
+                var placeholder = "\\%m";
+                if (Regex.IsMatch(ua_value, placeholder))
                 {
-                    ua_value = Regex.Replace(ua_value, macRegex, Environment.MachineName);
+                    ua_value = Regex.Replace(ua_value, placeholder, Environment.MachineName);
                 }
-                macRegex = "\\%n";
-                if (Regex.IsMatch(ua_value, macRegex))
+                placeholder = "\\%n";
+                if (Regex.IsMatch(ua_value, placeholder))
                 {
-                    ua_value = Regex.Replace(ua_value, macRegex, Dns.GetHostName());
+                    ua_value = Regex.Replace(ua_value, placeholder, Dns.GetHostName());
                 }
-                macRegex = "\\%r";
-                if (Regex.IsMatch(ua_value, macRegex))
+                placeholder = "\\%r";
+                if (Regex.IsMatch(ua_value, placeholder))
                 {
                     // Regex.Replace treats $ in the realm as a substitution marker, so it is
                     // doubled; a user without realm gives an empty text.
-                    ua_value = Regex.Replace(ua_value, macRegex, (realm ?? "").Replace("$", "$$"));
+                    ua_value = Regex.Replace(ua_value, placeholder, (realm ?? "").Replace("$", "$$"));
                 }
-                macRegex = "\\%i";
-                if (Regex.IsMatch(ua_value, macRegex))
+                placeholder = "\\%i";
+                if (Regex.IsMatch(ua_value, placeholder))
                 {
                     // Only the first IPv4 address of the local host is used; if there is none, %i
                     // is left in the text.
@@ -1098,7 +1098,7 @@ namespace DalriMex.RestAPI
                     {
                         if (curAdd.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                         {
-                            ua_value = Regex.Replace(ua_value, macRegex, curAdd.ToString());
+                            ua_value = Regex.Replace(ua_value, placeholder, curAdd.ToString());
                             break;
                         }
                     }

@@ -95,9 +95,9 @@ namespace FAC_Config
             string decryptedApiKey = TFASettings.Store.GetEncryptedSetting("Gen_RestAPIKey");
             RestAPIKeyTextBox.Text = decryptedApiKey;
 
-            bool sec = TFASettings.Store.Gen_VerifyServerCert;
-            VerifyCACertCheckBox.CheckState = sec ? CheckState.Checked : CheckState.Unchecked;
-            CACertFileTextBox.Enabled = ServerSubjNameTextBox.Enabled = CACertFileBrowseButton.Enabled = sec;
+            bool verifyCert = TFASettings.Store.Gen_VerifyServerCert;
+            VerifyCACertCheckBox.CheckState = verifyCert ? CheckState.Checked : CheckState.Unchecked;
+            CACertFileTextBox.Enabled = ServerSubjNameTextBox.Enabled = CACertFileBrowseButton.Enabled = verifyCert;
 
             string storedCAFile = TFASettings.Store.Gen_CACertificateFile;
             CACertFileTextBox.Text = storedCAFile;
@@ -124,16 +124,16 @@ namespace FAC_Config
             RetriesTextBox.Text = Convert.ToString(TFASettings.Store.Auth_NumRetries);
             TimeoutTextBox.Text = Convert.ToString(timeout);
 
-            int pauth = TFASettings.Store.Auth_ProtectionDisabled;
+            int protectionDisabled = TFASettings.Store.Auth_ProtectionDisabled;
             // Auth_ProtectionDisabled is three-way: 0 keeps 2FA on, any positive value disables it
             // for everyone, and any negative value disables it except for the test IP.
             // StoreSettings writes 0, 1 or -1 to match.
-            if (pauth == 0) { rbDisable2FA_No.Checked = true; rbDisable2FA_ExceptTest.Checked = rbDisable2FA_All.Checked = false; }
-            else if (pauth > 0) { rbDisable2FA_All.Checked = true; rbDisable2FA_ExceptTest.Checked = rbDisable2FA_No.Checked = false; }
+            if (protectionDisabled == 0) { rbDisable2FA_No.Checked = true; rbDisable2FA_ExceptTest.Checked = rbDisable2FA_All.Checked = false; }
+            else if (protectionDisabled > 0) { rbDisable2FA_All.Checked = true; rbDisable2FA_ExceptTest.Checked = rbDisable2FA_No.Checked = false; }
             else { rbDisable2FA_ExceptTest.Checked = true; rbDisable2FA_No.Checked = rbDisable2FA_All.Checked = false; }
 
-            string ptIP = TFASettings.Store.Auth_TestIP;
-            tbTestIP.Text = ptIP;
+            string testIP = TFASettings.Store.Auth_TestIP;
+            tbTestIP.Text = testIP;
 
             // Only the value 1 means allow; every other stored value shows as block.
             bool authFailAllow = TFASettings.Store.Auth_FailAction == (int)TFASettings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW;
@@ -799,19 +799,19 @@ namespace FAC_Config
             {
                 // The selected node must carry a DirectoryEntry in Tag, as all nodes built by this
                 // form do.
-                DirectoryEntry SelectedExUserOR = (DirectoryEntry)ExUserDomBrowser.SelectedNode.Tag;
+                DirectoryEntry selectedEntry = (DirectoryEntry)ExUserDomBrowser.SelectedNode.Tag;
 
-                foreach (string attributeName in SelectedExUserOR.Properties.PropertyNames)
+                foreach (string attributeName in selectedEntry.Properties.PropertyNames)
                 {
                     if (attributeName == "objectClass")
                     {
-                        foreach (object o in SelectedExUserOR.Properties[attributeName])
+                        foreach (object o in selectedEntry.Properties[attributeName])
                         {
                             string s = o.ToString();
                             // Selecting a container stops here without marking the dialog dirty.
                             if (s == "organizationalUnit" || s == "container")
                             {
-                                m_logger.DebugFormat("Cant select container {0} as a user", SelectedExUserOR.Name);
+                                m_logger.DebugFormat("Cant select container {0} as a user", selectedEntry.Name);
                                 return;
                             }
                             else if (s == "person")
@@ -820,7 +820,7 @@ namespace FAC_Config
                     }
                     else if (attributeName == "sAMAccountName")
                     {
-                        object o = SelectedExUserOR.Properties[attributeName][0];
+                        object o = selectedEntry.Properties[attributeName][0];
                         if (o != null)
                             sAMName = o.ToString();
                     }
@@ -845,7 +845,7 @@ namespace FAC_Config
                 }
                 else
                 {
-                    m_logger.DebugFormat("Failed to get user/sAMAccountName for entry {0}", SelectedExUserOR.Name);
+                    m_logger.DebugFormat("Failed to get user/sAMAccountName for entry {0}", selectedEntry.Name);
                 }
 
                 // Reached both when a user was added and when the entry had no person class or
