@@ -21,7 +21,7 @@ namespace DalriMex.Core.Messages
 
         public override void FromExpando(dynamic expandoVersion)
         {
-            Username = (string)expandoVersion.Username; ;
+            Username = (string)expandoVersion.Username;
             Domain = (string)expandoVersion.Domain;
             // Explicit casts make a missing or differently typed member throw during conversion
             // instead of yielding a wrong value.

@@ -78,7 +78,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
         private void AllowAdminORCB_CheckedChanged(object sender, EventArgs e)
         {
-            AdminORList.Enabled = (AllowAdminORCB.CheckState == CheckState.Checked ? true : false);
+            AdminORList.Enabled = AllowAdminORCB.CheckState == CheckState.Checked;
             this.Dirty = true;
         }
 
@@ -178,7 +178,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             // m_DomainsR maps the dropdown's display text to a domain value; "." stands for the
             // local machine, which has no directory tree.
             string domain = m_DomainsR[this.ExUserDomDD.Items[ExUserDomDD.SelectedIndex].ToString()];
-            bool bDotDomain = (!String.IsNullOrEmpty(domain) && (domain == ".") ? true : false);
+            bool bDotDomain = !String.IsNullOrEmpty(domain) && domain == ".";
 
             this.ExUserDomBrowser.Visible = !bDotDomain;
             this.ExGroupLbl.Visible = !bDotDomain;
@@ -191,7 +191,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
             if (bDotDomain)
             {
-                this.m_logger.Debug($"Showing local exempt user UI");
+                this.m_logger.Debug("Showing local exempt user UI");
                 return;
             }
 
@@ -498,7 +498,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
 
         private void UserGroupCacheCB_CheckedChanged(object sender, EventArgs e)
         {
-            UserGroupCacheTB.Enabled = (UserGroupCacheCB.CheckState == CheckState.Checked ? true : false);
+            UserGroupCacheTB.Enabled = UserGroupCacheCB.CheckState == CheckState.Checked;
             this.Dirty = true;
         }
 

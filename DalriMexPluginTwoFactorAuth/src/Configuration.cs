@@ -167,7 +167,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             // Filling the controls here may set Dirty to true through their change handlers,
             // because values are being written into them.
             LoadSettings();
-            ActiveControl = FACNameIPTextBox; ;
+            ActiveControl = FACNameIPTextBox;
             // Clears anything loading marked as changed, so the form opens with Apply disabled.
             // This only takes effect if loading set the flag; otherwise the flag is already false
             // and the button keeps its designer state.

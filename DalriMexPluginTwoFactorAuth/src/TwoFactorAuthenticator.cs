@@ -174,7 +174,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
                     return new BooleanResult
                     {
                         Success = false,
-                        Message = String.Format("Administrator Two Factor Authentication override is currently not enabled")
+                        Message = "Administrator Two Factor Authentication override is currently not enabled"
                     };
                 }
 

@@ -707,7 +707,7 @@ namespace FAC_Config
 
                         TreeNode currentNode = root.Nodes.Add(child.Name);
                         currentNode.Tag = child;
-                        currentNode.Name = String.Format("{0}", child.Name);
+                        currentNode.Name = child.Name;
 
                         m_logger.DebugFormat("Child node: {0}", currentNode.Name);
                     }
@@ -732,7 +732,7 @@ namespace FAC_Config
             {
                 // A node with no entry gets a single placeholder child, so it still shows as
                 // having been expanded.
-                parentNode.Nodes.Add(nochildrenstr).Name = String.Format(nochildrenstr, null);
+                parentNode.Nodes.Add(nochildrenstr).Name = nochildrenstr;
                 return;
             }
             m_logger.DebugFormat("Base node: {0}", currentEntry.Name);
@@ -743,7 +743,7 @@ namespace FAC_Config
                 {
                     TreeNode currentNode = parentNode.Nodes.Add(child.Name);
                     currentNode.Tag = child;
-                    currentNode.Name = String.Format("{0}", child.Name);
+                    currentNode.Name = child.Name;
 
                     m_logger.DebugFormat("Child node: {0}", child.Name);
                 }
@@ -751,7 +751,7 @@ namespace FAC_Config
 
             if (parentNode.Nodes.Count == 0)
             {
-                parentNode.Nodes.Add(nochildrenstr).Name = String.Format(nochildrenstr, null);
+                parentNode.Nodes.Add(nochildrenstr).Name = nochildrenstr;
             }
         }
 
@@ -767,7 +767,7 @@ namespace FAC_Config
                 // placeholder is needed without listing every child.
                 if (((DirectoryEntry)currentNode.Tag).Children.GetEnumerator().MoveNext()) // this has to be much faster
                 {
-                    currentNode.Nodes.Add(loadingstr).Name = String.Format(loadingstr, null);
+                    currentNode.Nodes.Add(loadingstr).Name = loadingstr;
                 }
             }
         }
