@@ -1907,7 +1907,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             catch (Exception ex)
             {
                 m_logger.ErrorFormat("AuthenticateUser exception: {0}", ex);
-                // [4] we have to throw exception to force CP to release us
+                // we have to throw exception to force CP to release us
                 throw;
             }
         }
@@ -1961,7 +1961,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             catch (Exception ex)
             {
                 m_logger.ErrorFormat("HandlePushNotification exception: {0}", ex);
-                // [4] we have to throw exception to force CP to release us
+                // we have to throw exception to force CP to release us
                 throw;
             }
         }
@@ -2036,7 +2036,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             catch (Exception ex)
             {
                 m_logger.ErrorFormat("FetchTokens exception: {0}", ex);
-                // [4] we have to throw exception to force CP to release us
+                // we have to throw exception to force CP to release us
                 throw;
             }
             return result;
@@ -2086,7 +2086,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             catch (Exception ex)
             {
                 m_logger.ErrorFormat("FetchEmergencyToken exception: {0}", ex);
-                // [4] we have to throw exception to force CP to release us
+                // we have to throw exception to force CP to release us
                 throw;
             }
             return result;
@@ -2128,7 +2128,7 @@ namespace DalriMex.Plugin.TwoFactorAuth
             catch (Exception ex)
             {
                 m_logger.ErrorFormat("{0} exception: {1}", info.ExemptOnly ? "CheckExemption" : "GetTokenInfo", ex);
-                // [4] we have to throw exception to force CP to release us
+                // we have to throw exception to force CP to release us
                 throw;
             }
             return br;
