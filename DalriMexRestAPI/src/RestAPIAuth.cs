@@ -580,7 +580,7 @@ namespace DalriMex.RestAPI
                     {
                         // Without a callback the stream is disposed when this block exits,
                         // including the send-and-forget case, which returns without reading.
-                        using (SslHelper sslHelper1 = args.sslHelper)
+                        using (SslHelper givenSslHelper = args.sslHelper)
                         {
                             if (args.user_obj.m_asyncMode)
                             {
@@ -590,20 +590,20 @@ namespace DalriMex.RestAPI
                         }
                     }
                 }
-                using (SslHelper sslHelper2 = CreateSSLStream(DateTime.UtcNow, args.user_obj.m_reqType, -1))
+                using (SslHelper newSslHelper = CreateSSLStream(DateTime.UtcNow, args.user_obj.m_reqType, -1))
                 {
                     // If no stream could be opened the result is null, which StopTries treats as a
                     // reason to try the next server.
-                    if (sslHelper2 == null || sslHelper2.sslstream == null)
+                    if (newSslHelper == null || newSslHelper.sslstream == null)
                     {
                         return null;
                     }
-                    DateTime sentUTC = SslAction(args.user_obj, sslHelper2);
+                    DateTime sentUTC = SslAction(args.user_obj, newSslHelper);
                     if (args.user_obj.m_asyncMode)
                     {
                         return null;
                     }
-                    return ReadHTTPResponse(sslHelper2.sslstream, sentUTC, args.user_obj, 0, null);
+                    return ReadHTTPResponse(newSslHelper.sslstream, sentUTC, args.user_obj, 0, null);
                 }
             }
             catch (FACDestinationUnavailableException ex1)
