@@ -67,11 +67,9 @@ namespace FAC_Config
         // body of constructor code moved to this method
         private void LoadSettings()
         {
-            string facHost = TFASettings.Store.Gen_FacHost;
-            FACNameIPTextBox.Text = facHost;
+            FACNameIPTextBox.Text = TFASettings.Store.Gen_FacHost;
 
-            string facAdmin = TFASettings.Store.Gen_AdminName;
-            FACAdminTB.Text = facAdmin;
+            FACAdminTB.Text = TFASettings.Store.Gen_AdminName;
 
             bool realmBased = false;
             try { realmBased = TFASettings.Store.Auth_RealmBased; }
@@ -92,33 +90,25 @@ namespace FAC_Config
             catch (Exception) { hideOtp = 0; } // ignore, use default
             cbHideOTP.CheckState = (hideOtp > 0) ? CheckState.Checked : CheckState.Unchecked;
 
-            string decryptedApiKey = TFASettings.Store.GetEncryptedSetting("Gen_RestAPIKey");
-            RestAPIKeyTextBox.Text = decryptedApiKey;
+            RestAPIKeyTextBox.Text = TFASettings.Store.GetEncryptedSetting("Gen_RestAPIKey");
 
             bool verifyCert = TFASettings.Store.Gen_VerifyServerCert;
             VerifyCACertCheckBox.CheckState = verifyCert ? CheckState.Checked : CheckState.Unchecked;
             CACertFileTextBox.Enabled = ServerSubjNameTextBox.Enabled = CACertFileBrowseButton.Enabled = verifyCert;
 
-            string storedCAFile = TFASettings.Store.Gen_CACertificateFile;
-            CACertFileTextBox.Text = storedCAFile;
+            CACertFileTextBox.Text = TFASettings.Store.Gen_CACertificateFile;
 
-            string subjName = TFASettings.Store.Gen_ServerSubjName;
-            ServerSubjNameTextBox.Text = subjName;
+            ServerSubjNameTextBox.Text = TFASettings.Store.Gen_ServerSubjName;
 
-            string OwaPubHost = TFASettings.Store.Gen_OwaHost;
-            PubOWANameIPTextBox.Text = OwaPubHost;
+            PubOWANameIPTextBox.Text = TFASettings.Store.Gen_OwaHost;
 
-            string OwaIntHost = TFASettings.Store.Gen_InternalOwaHost;
-            IntOWANameIPTextBox.Text = OwaIntHost;
+            IntOWANameIPTextBox.Text = TFASettings.Store.Gen_InternalOwaHost;
 
-            string owa = TFASettings.Store.Gen_OwaRoot;
-            OWAPathTextBox.Text = owa;
+            OWAPathTextBox.Text = TFASettings.Store.Gen_OwaRoot;
 
-            string garleto = TFASettings.Store.Gen_2faRoot;
-            Login2faPathTextBox.Text = garleto;
+            Login2faPathTextBox.Text = TFASettings.Store.Gen_2faRoot;
 
-            string exVer = TFASettings.Store.Gen_ExchangeVersion;
-            ExchangeVerComboBox.SelectedItem = exVer;
+            ExchangeVerComboBox.SelectedItem = TFASettings.Store.Gen_ExchangeVersion;
 
             int timeout = TFASettings.Store.Auth_Timeout;
             RetriesTextBox.Text = Convert.ToString(TFASettings.Store.Auth_NumRetries);
@@ -132,8 +122,7 @@ namespace FAC_Config
             else if (protectionDisabled > 0) { rbDisable2FA_All.Checked = true; rbDisable2FA_ExceptTest.Checked = rbDisable2FA_No.Checked = false; }
             else { rbDisable2FA_ExceptTest.Checked = true; rbDisable2FA_No.Checked = rbDisable2FA_All.Checked = false; }
 
-            string testIP = TFASettings.Store.Auth_TestIP;
-            tbTestIP.Text = testIP;
+            tbTestIP.Text = TFASettings.Store.Auth_TestIP;
 
             // Only the value 1 means allow; every other stored value shows as block.
             bool authFailAllow = TFASettings.Store.Auth_FailAction == (int)TFASettings.AuthFailActions.AUTH_FAIL_ACTION_ALLOW;
@@ -498,8 +487,7 @@ namespace FAC_Config
 
             // This value is the no-token action, 1 for allow and 0 for block, matching how
             // LoadSettings reads it.
-            int noUserTokenAction = (int)(AuthNoTokenAllowRB.Checked ? TFASettings.NoUserTokenActions.AUTH_NO_TOKEN_ALLOW : TFASettings.NoUserTokenActions.AUTH_NO_TOKEN_BLOCK);
-            TFASettings.Store.Auth_NoUserTokenAction = noUserTokenAction;
+            TFASettings.Store.Auth_NoUserTokenAction = (int)(AuthNoTokenAllowRB.Checked ? TFASettings.NoUserTokenActions.AUTH_NO_TOKEN_ALLOW : TFASettings.NoUserTokenActions.AUTH_NO_TOKEN_BLOCK);
 
             // Written as 1 for everyone, -1 for all but the test IP and 0 for enabled, the same
             // encoding LoadSettings reads.
