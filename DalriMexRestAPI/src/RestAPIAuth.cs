@@ -771,7 +771,7 @@ namespace DalriMex.RestAPI
         /// </summary>
         private DalriMex.Shared.Types.BooleanResult Retries(UserObj user_obj, string caller)
         {
-            DalriMex.Shared.Types.BooleanResult result = new DalriMex.Shared.Types.BooleanResult() { Success = false, Code = -1, Message = "" };
+            DalriMex.Shared.Types.BooleanResult result = new DalriMex.Shared.Types.BooleanResult() { Success = false, Code = (int)RestMessage.ResultCode.RESTMSG_RESULT_CODE_ERROR, Message = "" };
             if (user_obj.m_asyncMode)
             {
                 m_logger.Info(caller + " queued asynchronously");
